@@ -101,7 +101,7 @@ partial class MainForm : Form {
     return s < 60 ? s.ToString("0") + " s" : s < 3600 ? ((int)(s / 60)) + " min " + ((int)(s % 60)).ToString("00") + " s" : ((int)(s / 3600)) + " h " + ((int)((s % 3600) / 60)) + " min";
   }
   // what: "What the bar is tracking", pct: 0..100, or -1 for "working but unmeasurable".
-  void Progress(string what, double pct) {
+  void Progress(string what, double pct = -1) {
     if (InvokeRequired) { BeginInvoke(new Action(delegate { Progress(what, pct); })); return; }
     // The clock restarts only for a new label, so repeated updates of one task keep its elapsed
     // time.

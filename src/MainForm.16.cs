@@ -10,8 +10,6 @@ using System.Collections.Generic;
 using System.Windows.Forms;
 using System.Web.Script.Serialization;
 using System.Text.RegularExpressions;
-using PoolNet = HoneyShunk.Net;
-using HoneyShunk.Pro;
 
 internal partial class MainForm : Form
 {

@@ -257,8 +257,6 @@ internal partial class MainForm : Form {
     private double diskReadLoad;
     private PerformanceCounter diskCtr;
     private bool diskTried;
-    private bool helperPollBusy;
-    private DateTime helperPollAt;
 
     // experts (MoE) and quality check
     private ComboBox cMoeCache;

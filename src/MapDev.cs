@@ -1,0 +1,10 @@
+// TEMPORARY compile skeleton, to be replaced by the real class.
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Drawing;
+using System.Drawing.Drawing2D;
+using System.Net;
+using System.Windows.Forms;
+
+class MapDev { public string Name, Layers, Detail; public double Used, Cap, Progress = -1; public Color Col; public bool Bad; }
