@@ -1,14 +1,21 @@
+using System.IO;
 using System.Windows.Forms;
 using Xunit;
 
 public class StartTests
 {
     [Fact]
-    public void MainFormBuilds()
+    public void KitDrivesTheWindow()
     {
-        using (var f = new MainForm())
+        var f = Kit.Start();
+        try
         {
-            Assert.NotNull(f);
+            Kit.Click(f, "4 Run");
+            Kit.Pump(200);
+            MessageBox.Show(f, "hello there", "LabHerd", MessageBoxButtons.OKCancel);
+            Assert.Contains("hello there", Kit.Dialogs);
         }
+        finally { Kit.Close(f); }
+        Assert.True(File.Exists(Path.Combine(Kit.CfgDir, "settings.ini")));
     }
 }
