@@ -1,10 +1,12 @@
-// TEMPORARY compile skeleton, to be replaced by the real class.
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
-using System.Drawing;
-using System.Drawing.Drawing2D;
-using System.Net;
-using System.Windows.Forms;
 
-class MapStop { public string Rig, Sub; public bool Helper, Offline; public List<MapDev> Devs { get; } = new List<MapDev>(); }
+/// <summary>
+/// One box on the map: a host along the path a word takes, with its devices.
+/// </summary>
+class MapStop
+{
+    public string Rig = string.Empty, Sub = string.Empty;
+    public bool Helper, Offline;
+    public List<MapDev> Devs { get; } = new List<MapDev>();
+}

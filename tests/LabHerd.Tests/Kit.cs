@@ -84,6 +84,9 @@ internal static class Kit
         f.Close();
         Pump(100);
         if (!f.IsDisposed) f.Dispose();
+        // The window's own 2 s timer outlives it here (in the program, the process ends with it):
+        // tier 0 makes its pool work a no-op for the tests that follow.
+        Set(f, "tier", 0);
     }
 
     static bool watching;
