@@ -1,10 +1,14 @@
-// TEMPORARY compile skeleton, to be replaced by the real class.
-using System;
-using System.Collections.Generic;
-using System.Diagnostics;
-using System.Drawing;
-using System.Drawing.Drawing2D;
-using System.Net;
-using System.Windows.Forms;
+/// <summary>
+/// One tensor of one GGUF file. Offset is absolute in File; NBytes is ggml's exact data size.
+/// Layer is the block number, or -1 outside the blocks.
+/// </summary>
+internal class TensorInfo
+{
+    public string Name = string.Empty, File = string.Empty;
+    public int Layer = -1, Type;
+    public Cat Kind;
+    public long NBytes, Offset;
+    public long[] Ne = new long[0];
 
-class TensorInfo { public string Name, File; public int Layer, Type; public Cat Kind; public long Bytes, NBytes, Offset; public long[] Ne = new long[0]; }
+    public long Bytes { get { return NBytes; } set { NBytes = value; } }
+}
