@@ -252,7 +252,7 @@ internal partial class MainForm : Form {
         bStart = B(p, "Start", bx, by, 150, true, 40); bStart.Click += (s, e) => StartServer(); bx += 160;
         bStop = B(p, "Stop", bx, by, 110, false, 40); bStop.Enabled = false; bStop.Click += (s, e) => StopServer(); bx += 120;
         var bChat = B(p, "Open chat", bx, by, 120, false, 40); bx += 130;
-        bChat.Click += (s, e) => { try { Process.Start("http://" + (tHost.Text == "0.0.0.0" ? "127.0.0.1" : tHost.Text) + ":" + nPort.Value); } catch { } };
+        bChat.Click += (s, e) => { try { Process.Start(ChatUrl()); } catch { } };
         var bSave = B(p, "Save setup", bx, by, 120, false, 40); bx += 130;
         bSave.Click += (s, e) => {
             var d = new SaveFileDialog { Filter = "Shrunk setup|*.shrunk", FileName = Path.GetFileNameWithoutExtension(tModel.Text) + ".shrunk" };
