@@ -476,7 +476,7 @@ internal partial class MainForm : Form {
         BuildPlanRows();
         // Two leading fields plus one per row. A different row count means the saved plan does not
         // fit this model, so it is placed automatically instead.
-        if (parts.Length - 2 != Plan.Count) { AutoPlace(); return; }
+        if (parts.Length - 2 != Plan.Count) { savedPlan = null; AutoPlace(); return; }
         int t;
         if (int.TryParse(parts[0], out t)) tablesAt = t;
         customOrder = parts[1] == "c";

@@ -1,10 +1,15 @@
-// TEMPORARY compile skeleton, to be replaced by the real class.
-using System;
 using System.Collections.Generic;
-using System.Diagnostics;
-using System.Drawing;
-using System.Drawing.Drawing2D;
-using System.Net;
-using System.Windows.Forms;
 
-class Tier { public string Label; public double CapGB, UsedGB, KvGB; public bool Disk; public Dictionary<Cat, double> Parts = new Dictionary<Cat, double>(); }
+/// <summary>
+/// One place in the plan's totals (Tiers()): a ticked device, RAM or the drive. Sizes in GB (GiB).
+/// </summary>
+internal class Tier
+{
+    public string Label;
+    /// <summary>room for the plan; 0 for the drive</summary>
+    public double CapGB;
+    public double UsedGB;
+    public double KvGB;
+    public bool Disk;
+    public Dictionary<Cat, double> Parts = new Dictionary<Cat, double>();
+}
