@@ -113,6 +113,7 @@ partial class MainForm
                 + "- Keep pooling on your own network. Helper traffic uses llama.cpp RPC, which is not encrypted: never open these ports to the internet." });
         L(netc, "Model library (NAS / share)", 17, 222, 180, null);
         tLibrary = T(netc, 200, 220, 262, string.Empty);
+        tLibrary.TextChanged += delegate { UpdateSnap(); };
         B(netc, "Browse", 470, 218, 114, false, 32).Click += delegate
         {
             using (FolderBrowserDialog f = new FolderBrowserDialog

@@ -1,10 +1,7 @@
-// TEMPORARY compile skeleton, to be replaced by the real class.
-using System;
-using System.Collections.Generic;
-using System.Diagnostics;
-using System.Drawing;
-using System.Drawing.Drawing2D;
-using System.Net;
-using System.Windows.Forms;
-
-class RigFound { public string Ip, Name, AppSha, Ver; public int Port; public bool Trusted; }
+/// <summary>A rig that answered the pool search. Trusted only when it proved the same pool key.</summary>
+class RigFound
+{
+    public string Ip = string.Empty, Name = string.Empty, AppSha = string.Empty, Ver = string.Empty;
+    public int Port;
+    public bool Trusted;
+}
