@@ -27,9 +27,9 @@ class PoolAgent
     public Func<string, string> Chat, Hash;
 
     TcpListener tcp;
-    UdpClient udp;
+    UdpClient udp, bcast;
     volatile bool run;
-    Thread accept, find;
+    Thread accept, find, findAll;
     readonly Dictionary<string, DateTime> badKeyAt = new Dictionary<string, DateTime>();
 
     /// <summary>Binds both ports or throws (and then holds neither).</summary>
@@ -46,11 +46,22 @@ class PoolAgent
             // On the chosen card too: Windows hands such a socket that card's broadcasts, and two
             // rigs on one PC (two addresses) can both answer.
             udp = new UdpClient(new IPEndPoint(ip, FindPort));
+            // Linux hands a socket bound to one address none of the broadcasts: there the card's
+            // broadcast address gets a socket of its own (shared by the rigs on that subnet).
+            PoolNet.Nic nic = Environment.OSVersion.Platform != PlatformID.Unix ? null : PoolNet.Nics().Find(n => n.Ip == BindIp);
+            IPAddress b = nic == null ? null : PoolNet.Broadcast(nic);
+            if (b != null)
+            {
+                bcast = new UdpClient();
+                bcast.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+                bcast.Client.Bind(new IPEndPoint(b, FindPort));
+            }
         }
         catch { Stop(); throw; }
         run = true;
         (accept = new Thread(Accept) { IsBackground = true, Name = "pool-agent" }).Start();
-        (find = new Thread(Answer) { IsBackground = true, Name = "pool-find" }).Start();
+        (find = new Thread(() => Answer(udp)) { IsBackground = true, Name = "pool-find" }).Start();
+        if (bcast != null) (findAll = new Thread(() => Answer(bcast)) { IsBackground = true, Name = "pool-find" }).Start();
     }
 
     /// <summary>Frees both ports before it returns, so a new agent can bind them at once.</summary>
@@ -58,21 +69,23 @@ class PoolAgent
     {
         run = false;
         // The loops wait in short polls, never in a blocking call a close might not end.
-        foreach (Thread t in new[] { accept, find }) if (t != null && t != Thread.CurrentThread) t.Join(2000);
+        foreach (Thread t in new[] { accept, find, findAll }) if (t != null && t != Thread.CurrentThread) t.Join(2000);
         try { if (tcp != null) tcp.Stop(); } catch { }
         try { if (udp != null) udp.Close(); } catch { }
+        try { if (bcast != null) bcast.Close(); } catch { }
     }
 
     // ---------- discovery ----------
 
-    void Answer()
+    /// <summary>Answers the probes that reach u, always from the agent's own address.</summary>
+    void Answer(UdpClient u)
     {
         byte[] b = new byte[2049];
         while (run)
         {
             EndPoint from = new IPEndPoint(IPAddress.Any, 0);
             int n;
-            try { if (!udp.Client.Poll(200000, SelectMode.SelectRead)) continue; n = udp.Client.ReceiveFrom(b, ref from); }
+            try { if (!u.Client.Poll(200000, SelectMode.SelectRead)) continue; n = u.Client.ReceiveFrom(b, ref from); }
             catch { if (!run) break; Thread.Sleep(10); continue; }
             if (n > 2048) continue;
             try

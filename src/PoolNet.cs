@@ -118,15 +118,21 @@ static class PoolNet
         var list = new List<IPAddress>();
         foreach (Nic n in Nics())
         {
-            if (n.Mask == null) continue;
-            byte[] ip = IPAddress.Parse(n.Ip).GetAddressBytes(), m = n.Mask.GetAddressBytes();
-            if (m.Length != 4 || m.All(x => x == 0)) continue;
-            for (int i = 0; i < 4; i++) ip[i] = (byte)(ip[i] | ~m[i]);
-            var b = new IPAddress(ip);
-            if (!list.Contains(b)) list.Add(b);
+            IPAddress b = Broadcast(n);
+            if (b != null && !list.Contains(b)) list.Add(b);
         }
         list.Add(IPAddress.Broadcast);
         return list;
+    }
+
+    /// <summary>The broadcast address of the card's subnet, or null when its mask is unknown.</summary>
+    internal static IPAddress Broadcast(Nic n)
+    {
+        if (n.Mask == null) return null;
+        byte[] ip = IPAddress.Parse(n.Ip).GetAddressBytes(), m = n.Mask.GetAddressBytes();
+        if (m.Length != 4 || m.All(x => x == 0)) return null;
+        for (int i = 0; i < 4; i++) ip[i] = (byte)(ip[i] | ~m[i]);
+        return new IPAddress(ip);
     }
 
     /// <summary>True when a TCP connection opens within ms. Never throws.</summary>
