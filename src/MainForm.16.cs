@@ -337,6 +337,7 @@ internal partial class MainForm : Form
         else
         {
             runBar.Visible = true;
+            footBar.Visible = false;
             UpdatePro();
         }
     }

@@ -229,7 +229,7 @@ partial class MainForm : Form
         if (kMtp.Enabled && notes.Count == 0) notes.Add("Tip: MTP writes 1.3-2x faster, same answers.");
         lFileNote.Text = string.Join("\r\n", notes.ToArray());
         lFileNote.ForeColor = notes.Any(x => x.Contains("missing") || x.Contains("needs llama")) ? Th.Bad
-                            : notes.Any(x => x.Contains("wrong name") || x.Contains(".pack")) ? Th.Warn : Th.Muted;
+                            : notes.Any(x => x.Contains("name fix") || x.Contains(".pack")) ? Th.Warn : Th.Muted;
         lFileNote.Tag = "fixed";
     }
 

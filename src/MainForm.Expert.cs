@@ -317,6 +317,8 @@ partial class MainForm
 
     private void LayoutExpert()
     {
+        // Scrolling is reset first, as in Reflow, so the Top values set here are unscrolled.
+        pgExpert.AutoScrollPosition = Point.Empty;
         // 138 is 14 + the 112-high license card + 12, so the cards sit below that card while it is
         // shown.
         int y = tier < 2 ? 138 : 14;
@@ -469,6 +471,7 @@ partial class MainForm
         {
             MessageBox.Show(this, "Set a pool key first (press New key on the first rig, then copy it to the others).");
             loading = true; rOff.Checked = true; loading = false;
+            UpdateHelperBanner();
             return;
         }
         // The agent is stopped first and only started again once the mode has settled below, so it

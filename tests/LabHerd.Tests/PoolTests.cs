@@ -200,9 +200,12 @@ public class PoolTests
         {
             RadioButton off = Kit.Get<RadioButton>(f, "rOff");
             Kit.Get<TextBox>(f, "tPoolKey").Text = "too-short";
+            // The window's 2 s timer shows the HELPER banner and covers while the message is up.
+            Kit.Answer = s => { Kit.Call(f, "UpdateHelperBanner"); return DialogResult.OK; };
             Kit.Click(f, "HELPER (slave)");
             Assert.True(off.Checked);
             Assert.Contains(Kit.Dialogs, s => s.StartsWith("Set a pool key first"));
+            Assert.False(Kit.Get<Panel>(f, "helperBanner").Visible || Kit.Get<List<Panel>>(f, "overlays").Any(o => o.Visible));
             Kit.Get<TextBox>(f, "tPoolKey").Text = Key;
             Kit.Click(f, "HELPER (slave)");
             Assert.True(PoolNet.CanConnect("127.0.0.2", 47900, 1000));

@@ -246,6 +246,7 @@ public class RunTests
             Assert.Equal("Stopped.", Kit.Status(f));
             Assert.True(Kit.Until(() => !Ctl<Panel>(f, "readyPanel").Visible && Log(f).Contains("[stopped, exit code")));
             Assert.Equal("●  Stopped", Ctl<Label>(f, "lNavState").Text);
+            Assert.False(Ctl<Control>(f, "footBar").Visible);   // the footer no longer says READY
             Assert.True(Ctl<Button>(f, "bStart").Enabled);
             Assert.False(Ctl<bool>(f, "restarting"));   // no restart after a stop the user asked for
             Assert.Same(p, Server(f));
