@@ -6,8 +6,9 @@
 // The GPUs are made up: they come from devices.txt beside the exe (or the file named by
 // LLAMA_STANDIN_DEVICES), one "ID | description | MiB | MiB free" per line, and an optional "build N".
 // llama-server asks an rpc-server stand-in for its devices over TCP with its own text protocol
-// (see Rpc.cs). It reads the GGUF header of the model, places its tensors by the flags it got, reads
-// the data, logs what llama.cpp logs, and answers HTTP with text made from the prompt.
+// (see Rpc.cs). It reads the model with LabHerd's own GGUF reader (src/Gguf.cs, linked in), places its
+// tensors by the flags it got, reads the data, logs what llama.cpp logs, and answers HTTP with text made
+// from the prompt.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -26,46 +27,25 @@ static class Program {
     public static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
     static string Dir { get { return Path.GetDirectoryName(Path.GetFullPath(typeof(Program).Assembly.Location)); } }
 
-    // every flag this stand-in knows: "aliases [VALUE]|help text"
-    static readonly string[] Spec = {
-        "-h,--help|this usage", "--version|version and build", "--list-devices|list the devices and exit", "-m,--model FNAME|model (first part of a split one)",
-        "--rpc SERVERS|RPC servers, host:port,...", "-dev,--device LIST|devices to use (none = CPU only)", "-sm,--split-mode MODE|none, layer, row, tensor",
-        "-ngl,--gpu-layers,--n-gpu-layers N|layers in VRAM", "-ts,--tensor-split SPLIT|share per device, e.g. 3,1", "-mg,--main-gpu INDEX|device for split mode none",
-        "--fit MODE|fit to device memory: on, off", "-ot,--override-tensor PATTERN=BUFT,...|buffer type for tensors whose name matches",
-        "--moe-cache-mib N|expert shelf in VRAM, MiB", "--moe-cache-cpu-share F|CPU share of shelf work, 0..1", "--override-kv KEY=TYPE:VALUE|override model metadata",
-        "--load-mode MODE|mmap, mmap+mlock, none", "--lazy-mode MODE|read big tables lazily: on, off", "--mlock|keep the model in RAM", "--no-mmap|do not map the model",
-        "--numa TYPE|distribute, isolate, numactl", "-c,--ctx-size N|context size (0 = the model's)", "--rope-scaling METHOD|none, linear, yarn", "--rope-scale N|RoPE scale",
-        "--yarn-orig-ctx N|YaRN original context", "-ctk,--cache-type-k TYPE|K cache type: f32, f16, bf16, q8_0, q4_0, q4_1, iq4_nl, q5_0, q5_1",
-        "-ctv,--cache-type-v TYPE|V cache type", "-fa,--flash-attn MODE|on, off, auto", "-b,--batch-size N|logical batch (2048)", "-ub,--ubatch-size N|physical batch (512)",
-        "-np,--parallel N|server slots", "-t,--threads N|threads", "-tb,--threads-batch N|threads for prompts", "--prio N|priority 0..3", "-md,--model-draft FNAME|draft model",
-        "--spec-type TYPE|speculative decoding type", "-devd,--device-draft LIST|devices for the draft", "-ngld,--gpu-layers-draft N|draft layers in VRAM",
-        "--spec-draft-n-max N|most tokens to draft", "--mmproj FILE|multimodal projector", "--no-mmproj-offload|projector on the CPU", "--mmproj-device DEV|projector device",
-        "-nkvo,--no-kv-offload|KV cache in RAM", "-cram,--cache-ram N|prompt cache, MiB", "--cache-reuse N|least chunk to reuse", "--temp N|temperature", "--top-p N|top-p",
-        "--top-k N|top-k", "--min-p N|min-p", "--repeat-penalty N|repeat penalty", "--presence-penalty N|presence penalty", "-n,--n-predict N|tokens to predict (-1 = no limit)",
-        "-s,--seed SEED|RNG seed", "--host HOST|address to listen on (127.0.0.1)", "--port PORT|port to listen on (8080)", "--api-key KEY|API key", "-a,--alias NAME|model name in the API",
-        "--jinja|use the chat template", "--metrics|metrics endpoint", "--no-webui|no web page", "-f,--file FNAME|text to score (perplexity)", "--chunks N|most chunks (perplexity)",
-        "-v,--verbose|log everything", "--log-disable|log nothing",
-    };
+    // the flags LabHerd passes (it reads them from --help and leaves out any not listed) and the ones it runs
+    // the stand-in with; the switches take no value
+    static readonly string[] Flags = ("-m --rpc --device -sm -ngl -ts --fit -ot --moe-cache-mib --moe-cache-cpu-share --override-kv --load-mode --lazy-mode --numa"
+        + " -c --rope-scaling --rope-scale --yarn-orig-ctx -ctk -ctv -fa -b -ub -np -t -tb --prio -md --spec-type --device-draft -ngld --spec-draft-n-max"
+        + " --mmproj --mmproj-device --cache-ram --cache-reuse --temp --top-p --top-k --min-p --repeat-penalty --presence-penalty -n --seed --host --port"
+        + " --api-key --alias -f --chunks").Split(' ');
+    static readonly string[] Switches = { "--help", "--version", "--list-devices", "--no-mmproj-offload", "--no-kv-offload", "--jinja", "--metrics", "--no-webui" };
 
-    /// Parses argv by Spec into canonical flag (its last alias) -> values.
+    /// Parses argv into flag -> values; an unknown flag is refused as llama.cpp does.
     public static Dictionary<string, List<string>> Parse(string[] argv) {
-        var map = new Dictionary<string, string[]>();
-        foreach (var s in Spec) { var head = s.Split('|')[0].Split(' '); var names = head[0].Split(','); foreach (var n in names) map[n] = new[] { names.Last(), head.Length > 1 ? head[1] : null }; }
         var r = new Dictionary<string, List<string>>();
         for (int i = 0; i < argv.Length; i++) {
-            string[] f;
-            if (!map.TryGetValue(argv[i], out f)) throw new ArgError("error: invalid argument: " + argv[i]);
-            string v = null;
-            if (f[1] != null) { if (++i >= argv.Length) throw new ArgError("error: expected value for argument: " + argv[i - 1]); v = argv[i]; }
-            if (!r.ContainsKey(f[0])) r[f[0]] = new List<string>();
-            r[f[0]].Add(v);
+            string f = argv[i], v = null;
+            if (!Flags.Contains(f) && !Switches.Contains(f)) throw new ArgError("error: invalid argument: " + f);
+            if (Flags.Contains(f) && ++i < argv.Length) v = argv[i];
+            if (!r.ContainsKey(f)) r[f] = new List<string>();
+            r[f].Add(v);
         }
         return r;
-    }
-
-    static void Help(string me) {
-        Console.WriteLine("usage: " + me + " [options]\n\n----- common params -----\n");
-        foreach (var s in Spec) { var p = s.Split('|'); Console.WriteLine(string.Format("{0,-44} {1}", p[0].Replace(",", ", "), p[1])); }
     }
 
     /// The made-up local GPUs (devices.txt); "build N" sets the build number.
@@ -102,7 +82,7 @@ static class Program {
             if (me.Contains("rpc-server")) return Rpc.Serve(argv);
             var a = Parse(argv);
             if (a.ContainsKey("--version")) { Console.Error.WriteLine("version: " + Build + " (" + Commit + ")\nbuilt with the LabHerd stand-in (mono/.NET) for " + Environment.OSVersion.Platform); return 0; }
-            if (a.ContainsKey("--help")) { Help(me); return 0; }
+            if (a.ContainsKey("--help")) { Console.WriteLine("usage: " + me + " [options]\n" + string.Join("\n", Flags.Concat(Switches).ToArray())); return 0; }
             if (a.ContainsKey("--list-devices")) return ListDevices(a);
             if (me.Contains("perplexity")) return Perplexity(a);
             return new Server(a).Run();
@@ -113,10 +93,17 @@ static class Program {
 
     public static string Get(Dictionary<string, List<string>> a, string k, string dflt = null) { List<string> v; return a.TryGetValue(k, out v) ? v.Last() : dflt; }
 
-    public static double Num(Dictionary<string, List<string>> a, string k, double dflt) {
-        string s = Get(a, k); if (s == null) return dflt;
-        double d; if (!double.TryParse(s, NumberStyles.Float, Inv, out d)) throw new ArgError("error while handling argument \"" + k + "\": invalid number: " + s);
-        return d;
+    public static double Num(Dictionary<string, List<string>> a, string k, double dflt) { string s = Get(a, k); return s == null ? dflt : double.Parse(s, Inv); }
+
+    /// The model given by -m, read with LabHerd's own GGUF reader (src/Gguf.cs); null when it can't be read.
+    public static ModelInfo Open(Dictionary<string, List<string>> a) {
+        string mf = Get(a, "-m");
+        var m = Gguf.Read(mf);
+        if (!m.TensorsOk) { Console.Error.WriteLine("llama_model_load: error loading model: failed to read " + mf + "\nmain: exiting due to model loading error"); return null; }
+        Console.Error.WriteLine("llama_model_loader: loaded " + m.Tensors.Count + " tensors from " + mf);
+        // llama.cpp places every blk.N tensor by its block number, the NextN blocks' too
+        foreach (var t in m.Tensors) { var b = Regex.Match(t.Name, @"^blk\.(\d+)\."); t.Layer = b.Success ? int.Parse(b.Groups[1].Value) : -1; }
+        return m;
     }
 
     /// Local devices plus the ones each rpc-server lends; failures go to stderr.
@@ -144,17 +131,13 @@ static class Program {
 
     // ---------- llama-perplexity ----------
     static int Perplexity(Dictionary<string, List<string>> a) {
-        string mf = Get(a, "--model"), tf = Get(a, "--file");
-        if (mf == null) throw new ArgError("error: no model given (-m)");
-        if (tf == null || !File.Exists(tf)) { Console.Error.WriteLine("error: failed to open text file '" + tf + "'"); return 1; }
-        Model m;
-        try { m = Model.Open(mf); } catch (Exception e) { Console.Error.WriteLine("llama_model_load: error loading model: " + e.Message); return 1; }
-        long full = m.Int("{arch}.expert_used_count", 0);
+        var m = Open(a);
+        if (m == null) return 1;
+        int full = m.ExpertsUsed;
         Server.Overrides(a, m);
-        long used = m.Int("{arch}.expert_used_count", full);
-        Console.Error.WriteLine("llama_model_loader: loaded meta data with " + m.Meta.Count + " key-value pairs and " + m.Tensors.Count + " tensors from " + mf);
-        int ctx = (int)Num(a, "--ctx-size", 512), chunksMax = (int)Num(a, "--chunks", -1);
-        var words = Regex.Matches(File.ReadAllText(tf).ToLowerInvariant(), @"\w+|[^\s\w]").Cast<Match>().Select(x => x.Value).ToList();
+        int used = m.ExpertsUsed;
+        int ctx = (int)Num(a, "-c", 512), chunksMax = (int)Num(a, "--chunks", -1);
+        var words = Regex.Matches(File.ReadAllText(Get(a, "-f")).ToLowerInvariant(), @"\w+|[^\s\w]").Cast<Match>().Select(x => x.Value).ToList();
         Console.Error.WriteLine("perplexity: tokenizing the input .. tokenization took 1.0 ms, " + words.Count + " tokens");
         if (words.Count < 8) { Console.Error.WriteLine("perplexity: error: not enough tokens (" + words.Count + ") to evaluate perplexity"); return 1; }
         // fewer experts than the model was trained with raise the figure; a dense model stays put

@@ -26,18 +26,15 @@ static class Rpc {
     static void Send(Stream s, string line) { var b = Encoding.UTF8.GetBytes(line + "\n"); s.Write(b, 0, b.Length); s.Flush(); }
     static int Fail(string s) { Console.Error.WriteLine(s); return 1; }
 
-    // ---------- rpc-server -H host -p port -d devices [-c] ----------
+    // ---------- rpc-server -H host -p port -d devices [-c] (the cache; nothing here) ----------
     public static int Serve(string[] argv) {
-        string host = "127.0.0.1", devs = null; int port = 50052; bool cache = false;
+        string host = "127.0.0.1", devs = null; int port = 50052;
         for (int i = 0; i < argv.Length; i++) {
             string f = argv[i], v = i + 1 < argv.Length ? argv[i + 1] : null;
-            if (f == "-h" || f == "--help") { Console.WriteLine("usage: rpc-server [-H host] [-p port] [-d CUDA0,CPU,...] [-t threads] [-c]\n  -c  keep big tensors in a local file cache"); return 0; }
-            if (f == "--version") { Console.Error.WriteLine("version: " + Program.Build + " (" + Program.Commit + ")"); return 0; }
-            if (f == "-c" || f == "--cache") { cache = true; continue; }
-            if (v == null || !new[] { "-H", "--host", "-p", "--port", "-d", "--device", "-t", "--threads" }.Contains(f)) return Fail("error: unknown argument: " + f);
+            if (f == "-c") continue;
+            if (v == null || !new[] { "-H", "-p", "-d" }.Contains(f)) return Fail("error: unknown argument: " + f);
             i++;
-            if (f == "-H" || f == "--host") host = v; else if (f == "-d" || f == "--device") devs = v;
-            else if ((f == "-p" || f == "--port") && !int.TryParse(v, out port)) return Fail("error: invalid port: " + v);
+            if (f == "-H") host = v; else if (f == "-d") devs = v; else port = int.Parse(v);
         }
         var all = Program.Local(); all.Add(Program.Cpu());
         lent = new List<Dev>();
@@ -52,18 +49,9 @@ static class Rpc {
         catch (Exception e) { return Fail("error: failed to bind " + host + ":" + port + ": " + e.Message); }
         if (host != "127.0.0.1") Console.Error.WriteLine("WARNING: Host ('" + host + "') is != '127.0.0.1'\n         Never expose the RPC server to an open network!");
         Console.WriteLine("Starting RPC server v3.0." + Proto + " (stand-in, build " + Program.Build + ")\n  endpoint       : " + host + ":" + port);
-        if (cache) { var dir = CacheDir(); Directory.CreateDirectory(dir); Console.WriteLine("  local cache    : " + dir + " (" + Directory.GetFiles(dir).Length + " files)"); }
         foreach (var d in lent) Console.WriteLine("  device " + d.Sub + "       : " + d.Id + " " + d.Desc + " (" + d.MiB + " MiB, " + d.Free + " MiB free)");
         Console.WriteLine("listening on " + host + ":" + port);
         while (true) { var c = tl.AcceptTcpClient(); new Thread(() => Client(c)) { IsBackground = true }.Start(); }
-    }
-
-    // where llama.cpp keeps its cache (LLAMA_CACHE, else the user's cache folder), "rpc" in it
-    static string CacheDir() {
-        string env = Environment.GetEnvironmentVariable("LLAMA_CACHE"), xdg = Environment.GetEnvironmentVariable("XDG_CACHE_HOME");
-        return Path.Combine(!string.IsNullOrEmpty(env) ? env : Environment.OSVersion.Platform == PlatformID.Win32NT
-            ? Path.Combine(Environment.GetEnvironmentVariable("LOCALAPPDATA") ?? string.Empty, "llama.cpp")
-            : Path.Combine(string.IsNullOrEmpty(xdg) ? Path.Combine(Environment.GetEnvironmentVariable("HOME") ?? string.Empty, ".cache") : xdg, "llama.cpp"), "rpc");
     }
 
     static void Client(TcpClient c) {
@@ -120,13 +108,13 @@ static class Rpc {
 
     /// Sends the tensors placed on one rpc-server's devices (device sub index, tensor). The connection
     /// stays open while this llama-server lives, so the helper's memory stays taken. Returns an error or null.
-    public static string Store(string ep, IEnumerable<Tuple<int, Tensor>> tensors) {
+    public static string Store(string ep, IEnumerable<Tuple<int, TensorInfo>> tensors) {
         Stream s; links.Add(Open(ep, out s)); var buf = new byte[1 << 20];
         foreach (var x in tensors) {
-            Send(s, "STORE " + x.Item1 + " " + x.Item2.Size);
+            Send(s, "STORE " + x.Item1 + " " + x.Item2.NBytes);
             using (var f = new FileStream(x.Item2.File, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)) {
                 f.Seek(x.Item2.Offset, SeekOrigin.Begin);
-                for (long left = x.Item2.Size, n; left > 0; left -= n) { n = f.Read(buf, 0, (int)Math.Min(buf.Length, left)); if (n <= 0) { n = Math.Min(buf.Length, left); Array.Clear(buf, 0, (int)n); } s.Write(buf, 0, (int)n); }
+                for (long left = x.Item2.NBytes, n; left > 0; left -= n) { n = f.Read(buf, 0, (int)Math.Min(buf.Length, left)); if (n <= 0) { n = Math.Min(buf.Length, left); Array.Clear(buf, 0, (int)n); } s.Write(buf, 0, (int)n); }
             }
             string l = Line(s); if (l != "OK") return l ?? "the RPC server closed the connection";
         }

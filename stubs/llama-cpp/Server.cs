@@ -1,6 +1,7 @@
 // Part of the llama.cpp stand-in (see Program.cs): llama-server serving a model. It places the tensors by
-// the flags it got (-ngl, -ts, -sm, --device, -ot, -nkvo, -c/-ctk/-ctv), reads them, logs the buffer sizes
-// as llama.cpp does, and answers HTTP with text made from the prompt, its speed from where the weights sit.
+// the flags it got (-ngl, -ts, -sm, --device, -ot, --no-kv-offload, -c/-ctk/-ctv), reads them, logs the
+// buffer sizes as llama.cpp does, and answers HTTP with text made from the prompt, its speed from where
+// the weights sit.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -24,30 +25,18 @@ class Server {
     static string Mib(long b) { return (b / 1048576.0).ToString("0.00", Program.Inv); }
     static string Buf(string dev, string kind, long b) { return dev.PadLeft(12) + " " + kind + " buffer size = " + Mib(b).PadLeft(10) + " MiB"; }
 
-    /// --override-kv KEY=TYPE:VALUE, applied to the model's metadata.
-    public static void Overrides(Dictionary<string, List<string>> a, Model m) {
+    /// --override-kv ARCH.expert_used_count=int:N, the override LabHerd passes; others are logged only.
+    public static void Overrides(Dictionary<string, List<string>> a, ModelInfo m) {
         List<string> ov; if (!a.TryGetValue("--override-kv", out ov)) return;
-        foreach (var o in ov.SelectMany(x => x.Split(','))) {
-            var mm = Regex.Match(o, @"^([^=]+)=(int|float|bool|str):(.*)$"); double d;
-            if (!mm.Success || (mm.Groups[2].Value != "str" && mm.Groups[2].Value != "bool" && !double.TryParse(mm.Groups[3].Value, System.Globalization.NumberStyles.Float, Program.Inv, out d)))
-                throw new ArgError("error while handling argument \"--override-kv\": invalid KV override '" + o + "'");
-            string v = mm.Groups[3].Value, t = mm.Groups[2].Value;
-            m.Meta[mm.Groups[1].Value] = t == "int" ? (object)(long)double.Parse(v, Program.Inv) : t == "float" ? (object)double.Parse(v, Program.Inv) : t == "bool" ? (object)(v == "true") : v;
-            Log("validate_override: Using metadata override (" + t + ") '" + mm.Groups[1].Value + "' = " + v);
+        foreach (var o in ov) {
+            if (o.StartsWith(m.Arch + ".expert_used_count=")) m.ExpertsUsed = int.Parse(o.Substring(o.IndexOf(':') + 1));
+            Log("validate_override: Using metadata override " + o);
         }
     }
 
     public int Run() {
-        string mf = Get("--model"), host = Get("--host", "127.0.0.1");
-        if (mf == null) throw new ArgError("error: no model given: use -m FNAME");
-        var kv = "f32 f16 bf16 q8_0 q4_0 q4_1 iq4_nl q5_0 q5_1";
-        foreach (var c in new[] { "--split-mode none layer row tensor", "--flash-attn on off auto", "--fit on off", "--load-mode mmap mmap+mlock none",
-                                  "--lazy-mode on off", "--cache-type-k " + kv, "--cache-type-v " + kv }) {
-            var p = c.Split(' '); string v = Get(p[0]);
-            if (v != null && !p.Skip(1).Contains(v)) throw new ArgError("error while handling argument \"" + p[0] + "\": invalid value: " + v);
-        }
-        foreach (var f in new[] { "--model-draft", "--mmproj" }) if (Get(f) != null && !File.Exists(Get(f))) { Log("error: failed to open " + Get(f)); return 1; }
-        int port = (int)Num("--port", 8080); key = Get("--api-key"); nPredict = (int)Num("--n-predict", -1); alias = Get("--alias", Path.GetFileName(mf));
+        string mf = Get("-m"), host = Get("--host", "127.0.0.1");
+        int port = (int)Num("--port", 8080); key = Get("--api-key"); nPredict = (int)Num("-n", -1); alias = Get("--alias", Path.GetFileName(mf));
         Log("build: " + Program.Build + " (" + Program.Commit + ") with the LabHerd stand-in for " + Environment.OSVersion.Platform);
         // listen first: /health says 503 while the model loads
         try {
@@ -57,27 +46,25 @@ class Server {
         } catch { Log("main: couldn't bind HTTP server socket, hostname: " + host + ", port: " + port); return 1; }
 
         Log("main: loading model");
-        Model m;
-        try { m = Model.Open(mf); } catch (Exception e) { Log("llama_model_load: error loading model: " + e.Message + "\nmain: exiting due to model loading error"); return 1; }
-        Log("llama_model_loader: loaded meta data with " + m.Meta.Count + " key-value pairs and " + m.Tensors.Count + " tensors from " + mf + " (version GGUF V3 (latest))");
+        var m = Program.Open(a);
+        if (m == null) return 1;
         Overrides(a, m);
-        int nl = m.Layers; long nExp = m.Int("{arch}.expert_count", 0), nUsed = m.Int("{arch}.expert_used_count", 0);
-        long embd = m.Int("{arch}.embedding_length", 4096), heads = Math.Max(1, m.Int("{arch}.attention.head_count", 32));
-        long kvDim = m.Int("{arch}.attention.head_count_kv", heads) * m.Int("{arch}.attention.key_length", embd / heads);
-        object tok; long vocab = m.Meta.TryGetValue("tokenizer.ggml.tokens", out tok) && tok is object[] ? ((object[])tok).Length : 32000;
+        int nl = m.Layers, nExp = m.Experts, nUsed = m.ExpertsUsed;
+        long embd = m.Embd, heads = Math.Max(1, m.Heads), kvDim = m.KvHeads * (m.KeyLen > 0 ? m.KeyLen : embd / heads);
+        long vocab = m.Tensors.Where(t => t.Name == "token_embd.weight" && t.Ne.Length > 1).Select(t => t.Ne[1]).FirstOrDefault();
         Log("print_info: arch = " + m.Arch + ", n_layer = " + nl + ", n_embd = " + embd + ", n_expert = " + nExp + ", n_expert_used = " + nUsed);
 
-        // ---- devices: --device picks from the local and RPC ones; -sm none keeps only the main one ----
+        // ---- devices: --device picks from the local and RPC ones; -sm none keeps only the first one ----
         var problems = new List<string>();
         var all = Program.AllDevices(a, problems);
         if (problems.Count > 0) { foreach (var p in problems) Log(p); Log("main: failed to load the model"); return 1; }
         var devs = all; string dl = Get("--device");
         if (dl != null) devs = dl == "none" ? new List<Dev>() : dl.Split(',').Select(id => all.FirstOrDefault(x => x.Id == id.Trim()) ?? Bad<Dev>("--device", "invalid device: " + id)).ToList();
         foreach (var d in devs) Log("llama_model_load_from_file_impl: using device " + d.Id + " (" + (d.Ep != null ? d.Ep + " " : string.Empty) + d.Desc + ") - " + d.Free + " MiB free");
-        var gpu = Get("--split-mode") == "none" && devs.Count > 0 ? new List<Dev> { devs[Math.Min(devs.Count - 1, (int)Num("--main-gpu", 0))] } : devs;
-        int ngl = (int)Num("--n-gpu-layers", -1); if (ngl < 0 || ngl > nl + 1) ngl = nl + 1; if (gpu.Count == 0) ngl = 0;
+        var gpu = Get("-sm") == "none" ? devs.Take(1).ToList() : devs;
+        int ngl = (int)Num("-ngl", -1); if (ngl < 0 || ngl > nl + 1) ngl = nl + 1; if (gpu.Count == 0) ngl = 0;
         int start = nl - Math.Min(ngl, nl);
-        var split = gpu.Select(d => (double)d.Free).ToArray(); string ts = Get("--tensor-split");
+        var split = gpu.Select(d => (double)d.Free).ToArray(); string ts = Get("-ts");
         if (ts != null && gpu.Count > 1) { var t = ts.Split(',', '/').Select(x => double.Parse(x, Program.Inv)).ToArray(); split = gpu.Select((d, i) => i < t.Length ? t[i] : 0).ToArray(); }
         double sum = split.Sum(); if (sum <= 0) { split = gpu.Select(d => 1.0).ToArray(); sum = gpu.Count; }
         // layer il (il == nl: the output layer) -> its device: the offloaded layers cut by the split's fractions
@@ -89,7 +76,7 @@ class Server {
         };
         // -ot PATTERN=BUFT,... : the first pattern that matches a tensor's name decides
         var rules = new List<Tuple<Regex, Dev>>(); List<string> ots;
-        if (a.TryGetValue("--override-tensor", out ots)) foreach (var r in ots.SelectMany(x => x.Split(',')).Where(x => x != string.Empty)) {
+        if (a.TryGetValue("-ot", out ots)) foreach (var r in ots.SelectMany(x => x.Split(',')).Where(x => x != string.Empty)) {
             int eq = r.LastIndexOf('='); string bt = eq > 0 ? r.Substring(eq + 1) : "?";
             var d = bt == "CPU" ? null : all.FirstOrDefault(x => x.Buft == bt) ?? Bad<Dev>("-ot", "unknown buffer type: " + bt + " (known: CPU, " + string.Join(", ", all.Select(x => x.Buft).ToArray()) + ")");
             rules.Add(Tuple.Create(new Regex(r.Substring(0, eq)), d));
@@ -98,37 +85,37 @@ class Server {
             var rule = rules.FirstOrDefault(x => x.Item1.IsMatch(t.Name));
             return rule != null ? rule.Item2 : t.Layer >= 0 ? at(t.Layer) : t.Name.StartsWith("output") ? at(nl) : null;
         });
-        bool mmap = Get("--load-mode", a.ContainsKey("--no-mmap") ? "none" : "mmap") != "none";
+        bool mmap = Get("--load-mode") != "none";
         Log("load_tensors: loading model tensors, this can take a while... (mmap = " + mmap.ToString().ToLower() + ")");
         Log("load_tensors: offloaded " + Enumerable.Range(0, nl + 1).Count(il => at(il) != null) + "/" + (nl + 1) + " layers to GPU");
-        var bytes = devs.Union(place.Values.Where(d => d != null)).ToDictionary(d => d, d => m.Tensors.Where(t => place[t] == d).Sum(t => t.Size));
+        var bytes = devs.Union(place.Values.Where(d => d != null)).ToDictionary(d => d, d => m.Tensors.Where(t => place[t] == d).Sum(t => t.NBytes));
         foreach (var b in bytes.Where(x => x.Value > 0)) { Log("load_tensors: " + Buf(b.Key.Buft, "model", b.Value)); if (b.Value / 1048576 > b.Key.Free) return Oom(b.Key, b.Value); }
-        Log("load_tensors: " + Buf(mmap ? "CPU_Mapped" : "CPU", "model", m.Tensors.Where(t => place[t] == null).Sum(t => t.Size)));
+        Log("load_tensors: " + Buf(mmap ? "CPU_Mapped" : "CPU", "model", m.Tensors.Where(t => place[t] == null).Sum(t => t.NBytes)));
 
         // ---- read the data (a row of progress dots, one per 1%); the RPC devices' tensors go to their rpc-server ----
-        long total = Math.Max(1, m.Bytes), done = 0; int dots = 0; var buf = new byte[1 << 20];
+        long total = Math.Max(1, m.Tensors.Sum(t => t.NBytes)), done = 0; int dots = 0; var buf = new byte[1 << 20];
         Action dot = () => { for (; dots < done * 100 / total; dots++) { Console.Error.Write('.'); Thread.Sleep(4); } };
         foreach (var t in m.Tensors.Where(x => place[x] == null || place[x].Ep == null))
             using (var f = new FileStream(t.File, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)) {
                 f.Seek(t.Offset, SeekOrigin.Begin);
-                for (long left = t.Size, n; left > 0 && (n = f.Read(buf, 0, (int)Math.Min(buf.Length, left))) > 0; left -= n) { done += n; dot(); }
+                for (long left = t.NBytes, n; left > 0 && (n = f.Read(buf, 0, (int)Math.Min(buf.Length, left))) > 0; left -= n) { done += n; dot(); }
             }
         foreach (var ep in bytes.Keys.Where(d => d.Ep != null && bytes[d] > 0).Select(d => d.Ep).Distinct().ToList()) {
             string err; var mine = m.Tensors.Where(t => place[t] != null && place[t].Ep == ep).ToList();
             try { err = Rpc.Store(ep, mine.Select(t => Tuple.Create(place[t].Sub, t))); } catch (Exception e) { err = e.Message; }
             if (err != null) { Log("\nllama_model_load: error loading model: RPC server " + ep + ": " + err + "\nmain: exiting due to model loading error"); return 1; }
-            done += mine.Sum(t => t.Size); dot();
+            done += mine.Sum(t => t.NBytes); dot();
         }
         done = total; dot(); Console.Error.WriteLine();
 
-        // ---- context: KV cache (per layer, on its layer's device unless -nkvo) and compute buffers ----
-        long ctx = (long)Num("--ctx-size", 0), ub = (long)Num("--ubatch-size", 512); if (ctx <= 0) ctx = m.Int("{arch}.context_length", 4096);
+        // ---- context: KV cache (per layer, on its layer's device unless --no-kv-offload) and compute buffers ----
+        long ctx = (long)Num("-c", 0), ub = (long)Num("-ub", 512); if (ctx <= 0) ctx = m.CtxTrain;
         Func<string, double> per = ty => ty == "f32" ? 4 : ty == "f16" || ty == "bf16" ? 2 : ty == "q8_0" ? 34 / 32.0 : ty == "q5_1" ? 24 / 32.0 : ty == "q5_0" ? 22 / 32.0 : ty == "q4_1" ? 20 / 32.0 : 18 / 32.0;
-        long kvLayer = (long)(ctx * kvDim * (per(Get("--cache-type-k", "f16")) + per(Get("--cache-type-v", "f16"))));
-        Log("llama_context: n_ctx = " + ctx + ", n_batch = " + Num("--batch-size", 2048) + ", n_ubatch = " + ub + ", flash_attn = " + Get("--flash-attn", "auto"));
+        long kvLayer = (long)(ctx * kvDim * (per(Get("-ctk", "f16")) + per(Get("-ctv", "f16"))));
+        Log("llama_context: n_ctx = " + ctx + ", n_batch = " + Num("-b", 2048) + ", n_ubatch = " + ub + ", flash_attn = " + Get("-fa", "auto"));
         var kvOn = Enumerable.Range(0, nl).GroupBy(il => a.ContainsKey("--no-kv-offload") ? null : at(il)).ToDictionary(g => g.Key ?? new Dev { Id = "CPU" }, g => g.Count() * kvLayer);
         foreach (var k in kvOn) { Log("llama_kv_cache: " + Buf(k.Key.Buft, "KV", k.Value)); if (k.Key.Id != "CPU" && (bytes[k.Key] += k.Value) / 1048576 > k.Key.Free) return Oom(k.Key, k.Value); }
-        bool fa = Get("--flash-attn", "auto") != "off";
+        bool fa = Get("-fa") != "off";
         foreach (var d in bytes.Keys.Where(x => bytes[x] > 0).ToList()) {
             long cb = ub * embd * 24 + (fa ? 0 : ub * Math.Min(ctx, 8192) * heads * 4) + (at(nl) == d ? ub * vocab * 4 : 0);
             Log("llama_context: " + Buf(d.Buft, "compute", cb)); if ((bytes[d] + cb) / 1048576 > d.Free) return Oom(d, cb);
@@ -136,17 +123,16 @@ class Server {
         Log("llama_context: " + Buf(devs.Count > 0 && devs[0].Ep == null ? Regex.Replace(devs[0].Id, @"\d+$", string.Empty) + "_Host" : "CPU", "compute", ub * embd * 8 + (at(nl) == null ? ub * vocab * 4 : 0)));
 
         // ---- the expert shelf (--moe-cache-mib): a cache on the first GPU for the experts left in RAM ----
-        double shelf = Num("--moe-cache-mib", 0), share = Num("--moe-cache-cpu-share", 0);
-        if (share < 0 || share > 1) Bad<Dev>("--moe-cache-cpu-share", "must be 0 to 1");
+        double shelf = Num("--moe-cache-mib", 0);
         var hostExp = m.Tensors.Where(t => t.Name.Contains("_exps") && place[t] == null).ToList();
-        long most = hostExp.GroupBy(t => t.Layer).Select(g => g.Sum(t => t.Size)).DefaultIfEmpty(0).Max();
+        long most = hostExp.GroupBy(t => t.Layer).Select(g => g.Sum(t => t.NBytes)).DefaultIfEmpty(0).Max();
         if (shelf > 0 && (hostExp.Count == 0 || gpu.Count == 0)) Log("llama_moe_cache: no layer has all of its experts in host memory, the cache is not used");
         else if (shelf > 0 && shelf * 1048576 < most) Log("llama_moe_cache: MoE cache budget is too small for some layers (" + shelf + " MiB < " + Mib(most) + " MiB)");
-        else if (shelf > 0) Log("llama_moe_cache: " + gpu[0].Buft + " MoE cache size = " + shelf.ToString("0.00", Program.Inv) + " MiB for " + Mib(hostExp.Sum(t => t.Size)) + " MiB of host experts");
+        else if (shelf > 0) Log("llama_moe_cache: " + gpu[0].Buft + " MoE cache size = " + shelf.ToString("0.00", Program.Inv) + " MiB for " + Mib(hostExp.Sum(t => t.NBytes)) + " MiB of host experts");
 
         // speed: each token reads every weight once (of the experts only the used share), at its place's bandwidth
         secPerToken = 0.0015 + bytes.Keys.Where(d => d.Ep != null && bytes[d] > 0).Select(d => d.Ep).Distinct().Count() * 0.0008 + m.Tensors.Where(t => t.Name != "token_embd.weight")
-            .Sum(t => t.Size * (t.Name.Contains("_exps") && nExp > 0 ? Math.Min(1, (double)nUsed / nExp) : 1) / (place[t] == null ? 40e9 : place[t].Ep == null ? 500e9 : 300e9));
+            .Sum(t => t.NBytes * (t.Name.Contains("_exps") && nExp > 0 ? Math.Min(1, (double)nUsed / nExp) : 1) / (place[t] == null ? 40e9 : place[t].Ep == null ? 500e9 : 300e9));
         Log("main: model loaded\nmain: server is listening on http://" + host + ":" + port + " - starting the main loop\nsrv  update_slots: all slots are idle");
         ready = true;
         Thread.Sleep(Timeout.Infinite);
@@ -173,13 +159,11 @@ class Server {
                 var body = new byte[h.ContainsKey("Content-Length") ? int.Parse(h["Content-Length"]) : 0];
                 for (int got = 0, n; got < body.Length && (n = s.Read(body, got, body.Length - got)) > 0;) got += n;
                 string auth; h.TryGetValue("Authorization", out auth);
-                if (path == "/health" || path == "/v1/health") { if (ready) Json(s, 200, new Dictionary<string, object> { { "status", "ok" } }); else Err(s, 503, "Loading model"); }
-                else if (p[0] == "GET" && path == "/") { if (a.ContainsKey("--no-webui")) Err(s, 404, "File Not Found"); else Reply(s, 200, "text/html; charset=utf-8", Page); }
+                if (path == "/health") { if (ready) Json(s, 200, new Dictionary<string, object> { { "status", "ok" } }); else Err(s, 503, "Loading model"); }
+                else if (p[0] == "GET" && path == "/") Reply(s, 200, "text/html; charset=utf-8", "<html><body>llama.cpp stand-in serving " + alias + "</body></html>");
                 else if (key != null && auth != "Bearer " + key) Err(s, 401, "Invalid API Key");
                 else if (!ready) Err(s, 503, "Loading model");
-                else if (p[0] == "GET" && path == "/v1/models")
-                    Json(s, 200, new Dictionary<string, object> { { "object", "list" }, { "data", new[] { new Dictionary<string, object> { { "id", alias }, { "object", "model" }, { "owned_by", "llamacpp" } } } } });
-                else if (p[0] == "POST" && (path == "/completion" || path == "/v1/chat/completions" || path == "/chat/completions")) Complete(s, path.Contains("chat"), Encoding.UTF8.GetString(body));
+                else if (p[0] == "POST" && (path == "/completion" || path == "/v1/chat/completions")) Complete(s, path != "/completion", Encoding.UTF8.GetString(body));
                 else Err(s, 404, "File Not Found");
             }
         } catch (Exception) { }
@@ -230,12 +214,4 @@ class Server {
             + "\r\nContent-Type: " + type + "\r\nContent-Length: " + b.Length + "\r\nServer: llama.cpp\r\nConnection: close\r\n\r\n");
         s.Write(head, 0, head.Length); s.Write(b, 0, b.Length); s.Flush();
     }
-
-    const string Page = @"<!doctype html><html><head><meta charset=utf-8><title>llama.cpp - chat</title></head>
-<body style='font-family:sans-serif;max-width:720px;margin:2em auto'><h3>llama.cpp (stand-in) - chat</h3><div id=log></div>
-<form id=f><input id=q style='width:80%' autofocus><button>Send</button></form>
-<script>var msgs=[];function add(t){var d=document.createElement('p');d.textContent=t;log.appendChild(d)}
-f.onsubmit=function(e){e.preventDefault();var t=q.value;if(!t)return;q.value='';msgs.push({role:'user',content:t});add('> '+t);
-fetch('/v1/chat/completions',{method:'POST',headers:{'Content-Type':'application/json'},body:JSON.stringify({messages:msgs})}).then(function(r){return r.json()}).then(function(j){
-if(j.error)return add('Error: '+j.error.message);var c=j.choices[0].message.content;msgs.push({role:'assistant',content:c});add(c)})}</script></body></html>";
 }
