@@ -22,8 +22,10 @@ internal class Gpu
     /// names in "X model buffer size". A helper's device is RPC&lt;index on the server&gt;[endpoint];
     /// older builds name device and buffer RPC[endpoint], which is the Id itself.
     /// </summary>
-    public string Buft {
-        get {
+    public string Buft
+    {
+        get
+        {
             if (!Remote || Id.Contains("[") || Host == string.Empty || Host == "network") return Id;
             return "RPC" + Sub + "[" + Host + "]";
         }

@@ -37,18 +37,16 @@ static class Rocm
     }
 
     /// <summary>
-    /// Looks for a ROCm folder next to llama.cpp, in HIP_PATH / ROCM_PATH, Desktop, Documents,
-    /// Downloads and the drive roots, a few folders deep. Returns the first folder whose Bin is
-    /// found (it may be a bin folder itself), or null.
+    /// Looks for a ROCm folder next to llama.cpp, in Desktop, Documents, Downloads and the drive
+    /// roots, a few folders deep. Returns the first folder whose Bin is found (it may be a bin
+    /// folder itself), or null.
     /// </summary>
     public static string Find(string d)
     {
         var roots = new List<KeyValuePair<string, int>>();
         Action<string, int> add = (r, depth) => { if (!string.IsNullOrWhiteSpace(r)) roots.Add(new KeyValuePair<string, int>(r.Trim(), depth)); };
         try { if (!string.IsNullOrWhiteSpace(d)) { add(d, 1); add(Path.GetDirectoryName(Path.GetFullPath(d.Trim())), 2); } } catch { }
-        add(Environment.GetEnvironmentVariable("HIP_PATH"), 0); add(Environment.GetEnvironmentVariable("ROCM_PATH"), 0);
         var home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
-        add(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), 2); add(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), 2);
         foreach (var n in new[] { "Desktop", "Documents", "Downloads" }) add(string.IsNullOrEmpty(home) ? null : Path.Combine(home, n), 2);
         try { foreach (var v in DriveInfo.GetDrives()) if (v.DriveType == DriveType.Fixed && v.IsReady && (Path.DirectorySeparatorChar == '\\' || v.Name == "/")) add(v.Name, 1); } catch { }
         var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);

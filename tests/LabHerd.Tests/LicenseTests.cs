@@ -94,7 +94,7 @@ public class LicenseTests
             {
                 TextBox box = Kit.All(d).OfType<TextBox>().First();
                 box.Text = " lh aaaaa bbbbb ccccc ddddd ";
-                Press(d, "Register this PC", "License key " + Key + " was not found");
+                Press(d, "Register this PC", "The license key was not found");
                 Assert.Equal(1, s.Posts("register"));
                 Assert.Equal(1, Kit.Get<int>(f, "tier"));
                 Assert.False(Kit.Get<bool>(f, "LicHasKey"));
@@ -137,7 +137,7 @@ public class LicenseTests
         using (var s = new Server())
             Run(Ini(s.Url, true), f =>
             {
-                Assert.True(Kit.Until(() => Kit.Status(f).Contains("License: License key " + Key + " was not found")), Kit.Status(f));
+                Assert.True(Kit.Until(() => Kit.Status(f).Contains("License: The license key was not found")), Kit.Status(f));
                 Assert.Equal(string.Empty, Kit.Get<string>(f, "licToken"));
                 Kit.Set(f, "licLastTry", 0L);
                 Kit.Call(Kit.Get<System.Windows.Forms.Timer>(f, "licTimer"), "OnTick", EventArgs.Empty);
