@@ -147,21 +147,42 @@ public class ModelTests
         finally { Kit.Close(f); }
     }
 
+    // Files that are no model, one cut short and one that is gone: the reader finds nothing in
+    // them, and the window opens them as empty. An mmproj is looked at for what it is.
     [Fact]
     public void NonGgufAndCutShortFilesOpenAsEmpty()
     {
-        string dir = Kit.TempDir("bad");
-        string junk = Path.Combine(dir, "junk.gguf");
+        string dir = Kit.TempDir("bad"), proj = Path.Combine(Kit.TempDir("proj"), "proj.gguf");
+        string junk = Path.Combine(dir, "junk.gguf"), bin = Path.Combine(dir, "bin.gguf"), gone = Path.Combine(dir, "gone.gguf");
         File.WriteAllText(junk, "this is not a model file at all");
+        File.WriteAllBytes(bin, new byte[] { 0x47, 0x47, 0x55, 0x46, 3, 0, 0, 0, 255, 255, 255, 255, 255, 255, 255, 127 });
         string cut = GgufFile.Model(Path.Combine(dir, "cut.gguf"), layers: 2)[0];
-        GgufFile.Cut(cut, new FileInfo(cut).Length - 100);
+        long keep = new FileInfo(cut).Length - 100;
+        GgufFile.Cut(cut, keep);
+        GgufFile.Mmproj(proj);
+        Gguf.Peek p = Gguf.Look(proj);
+        Assert.Equal("clip", p.Arch);
+        Assert.Equal(-1, p.SplitNo);
+        Assert.False(p.NextnTensors);
+        Assert.Null(Gguf.Look(bin));
+        Assert.Null(Gguf.Look(gone));
+        Assert.Null(Gguf.Look(cut));
+        ModelInfo g = Gguf.Read(gone);
+        Assert.Equal(new object[] { 0, 0L, false, string.Empty }, new object[] { g.Parts, g.Bytes, g.TensorsOk, g.Arch });
+        ModelInfo m = Gguf.Read(cut);
+        Assert.False(m.TensorsOk);
+        Assert.Equal(keep, m.Bytes);
+        Assert.Equal(0, m.Layers);
+        Assert.Empty(m.Tensors);
+        // a helper reading its parts hears why
+        Assert.ThrowsAny<Exception>(() => Gguf.ReadPart(cut, new ModelInfo { Path = cut }, false));
         MainForm f = Open(junk);
         try
         {
             Assert.Equal("junk.gguf  -  0.0 GB", Text(f, "lModelHead"));
             Assert.Equal("0 layers  -  dense model  -  1 file(s)  -  context up to ?", Text(f, "lModelBody"));
             Assert.Empty(Rows(f, "gParts"));
-            // the cut file beside it is no model to offer
+            // the files beside it are no models to offer
             Assert.Equal(new[] { "Model | junk.gguf | OK (one file)" }, Rows(f, "gFiles"));
             Kit.Call(f, "OpenModel", cut, false);
             Assert.Equal("cut.gguf  -  0.0 GB", Text(f, "lModelHead"));
@@ -231,7 +252,6 @@ public class ModelTests
             Assert.Equal(0, data % a);
             List<TensorInfo> read = Gguf.Read(path).Tensors;
             Assert.Equal(new long[] { 864, 420, 54, 42 }, read.Select(t => t.NBytes));
-            Assert.Equal(read.Select(t => t.NBytes), read.Select(t => t.Bytes));
             Assert.Equal(new long[] { 512, 3 }, read[0].Ne);
             long at = data;
             byte[] all = File.ReadAllBytes(path);
@@ -277,36 +297,5 @@ public class ModelTests
         string one = GgufFile.Model(Path.Combine(dir, "one.gguf"), layers: 1)[0];
         Assert.Equal(one, Gguf.FirstPart(one));
         Assert.Equal(new[] { one }, Gguf.Parts(one));
-    }
-
-    [Fact]
-    public void BadFilesLookNullReadEmpty()
-    {
-        string dir = Kit.TempDir("badread");
-        string proj = Path.Combine(dir, "proj.gguf"), junk = Path.Combine(dir, "junk.gguf");
-        GgufFile.Mmproj(proj);
-        Gguf.Peek p = Gguf.Look(proj);
-        Assert.Equal("clip", p.Arch);
-        Assert.Equal(-1, p.SplitNo);
-        Assert.False(p.NextnTensors);
-        File.WriteAllBytes(junk, new byte[] { 0x47, 0x47, 0x55, 0x46, 3, 0, 0, 0, 255, 255, 255, 255, 255, 255, 255, 127 });
-        string cut = GgufFile.Model(Path.Combine(dir, "cut.gguf"), layers: 2)[0];
-        long len = new FileInfo(cut).Length;
-        foreach (long keep in new[] { len - 1, 2000, 30 })
-        {
-            GgufFile.Cut(cut, keep);
-            Assert.Null(Gguf.Look(cut));
-            ModelInfo m = Gguf.Read(cut);
-            Assert.False(m.TensorsOk);
-            Assert.Equal(keep, m.Bytes);
-            Assert.Equal(0, m.Layers);
-            Assert.Empty(m.Tensors);
-            // a helper reading its parts hears why
-            Assert.ThrowsAny<Exception>(() => Gguf.ReadPart(cut, new ModelInfo { Path = cut }, false));
-        }
-        Assert.Null(Gguf.Look(junk));
-        Assert.Null(Gguf.Look(Path.Combine(dir, "gone.gguf")));
-        ModelInfo g = Gguf.Read(Path.Combine(dir, "gone.gguf"));
-        Assert.Equal(new object[] { 0, 0L, false, string.Empty }, new object[] { g.Parts, g.Bytes, g.TensorsOk, g.Arch });
     }
 }

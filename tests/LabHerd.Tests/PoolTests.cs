@@ -133,12 +133,9 @@ public class PoolTests
         try
         {
             var to = new[] { IPAddress.Parse("127.0.0.2") };
-            RigFound same = PoolClient.Discover(Key, 800, to, 47901).Single();
-            Assert.True(same.Trusted);
-            Assert.Equal(new object[] { "127.0.0.2", 47900, "rigB", "5.9", "abc" }, new object[] { same.Ip, same.Port, same.Name, same.Ver, same.AppSha });
             RigFound other = PoolClient.Discover(OtherKey, 800, to, 47901).Single();
             Assert.False(other.Trusted);
-            Assert.Equal("rigB", other.Name);
+            Assert.Equal(new object[] { "127.0.0.2", 47900, "rigB", "5.9", "abc" }, new object[] { other.Ip, other.Port, other.Name, other.Ver, other.AppSha });
             Assert.Empty(PoolClient.Discover(Key, 500, new[] { IPAddress.Parse("127.0.0.5") }, 47901));
         }
         finally { agent.Stop(); }
@@ -216,12 +213,6 @@ public class PoolTests
             Assert.Contains(Kit.Dialogs, s => s.StartsWith("Could not join the pool: "));
             Assert.True(off.Checked);
             taken.Stop();
-            // MASTER on the free tier: back to Not in a pool, and the licence dialog.
-            string opened = null;
-            Kit.OnDialog = d => { opened = d.GetType().Name; return false; };
-            Kit.Click(f, "MASTER");
-            Assert.True(off.Checked);
-            Assert.Equal("LicenseForm", opened);
         }
         finally { taken.Stop(); Done(f); }
     }

@@ -312,17 +312,19 @@ public class RunTests
     public void SavedSetupLoadsBackTheSameCommandWithoutLicence()
     {
         int port;
-        var f = Open(out port, gpus: "CUDA0 | Test GPU | 8192 | 8000\n");
+        var f = Open(out port, moe: true, gpus: "CUDA0 | Test GPU | 8192 | 8000\n");
         string file = Path.Combine(Kit.TempDir("setup"), "mine.shrunk"), before, gpus = Environment.GetEnvironmentVariable("LLAMA_STANDIN_DEVICES");
         try
         {
             Ctl<NumericUpDown>(f, "nBatch").Value = 1024;
             Ctl<NumericUpDown>(f, "nThreads").Value = 3;
-            f.Plan[f.Plan.Count - 1].CoreAt = -1;       // one layer moved to RAM by hand
+            f.Plan[f.Plan.Count - 1].CoreAt = -1;       // one layer and layer 0's experts moved to RAM by hand
+            f.Plan[0].ExpAt = -1;
             Kit.Call(f, "CountsFromPlan"); Kit.Call(f, "RefreshAll");
             Kit.Set(f, "licKey", "LH-TEST-KEY1");        // licence data stays in settings.ini
             before = Cmd(f);
             Assert.Contains("-b 1024", before);
+            Assert.Contains("blk\\.(0)\\.ffn_[a-z_]*_exps\\.=CPU,", before);
             Kit.Click(f, "4 Run");
             FileAnswer(file);
             Kit.Click(f, "Save setup");
@@ -332,7 +334,7 @@ public class RunTests
         finally { Done(f); }
         string saved = File.ReadAllText(file);
         Assert.Contains("nBatch=1024", saved);
-        Assert.Matches(@"(?m)^plan=-?\d+;a;(0,\d+;)+-1,-?\d+\r?$", saved);
+        Assert.Matches(@"(?m)^plan=-?\d+;a;0,-1;(0,0;)+-1,-?\d+\r?$", saved);
         Assert.DoesNotContain("license", saved);
         Assert.DoesNotContain("unlock=", saved);
         Assert.DoesNotContain("LH-TEST", saved);

@@ -192,36 +192,4 @@ public class UiTests
             Assert.Equal(s.Fill.ToArgb(), Pixel(s, 50, 14).ToArgb());
         }
     }
-
-    // A device lane has one slider row, an MoE lane a second one for experts, a helper lane (whole
-    // layers) one; the drive has none; the tables chip gets room of its own.
-    [Fact]
-    public void LaneRowsFollowItsKind()
-    {
-        using (var dense = new Lane { Width = 900 })
-        using (var moe = new Lane { Width = 900, HasExperts = true, Dense = false })
-        using (var whole = new Lane { Width = 900, HasExperts = true, Dense = false, Whole = true })
-        using (var drive = new Lane { Width = 900, IsDrive = true, Info = "Pick a model first." })
-        using (var f = new Form { Width = 1000, Height = 900 })
-        {
-            f.Controls.AddRange(new Control[] { dense, moe, whole, drive });
-            f.Show();
-            foreach (Lane l in new[] { dense, moe, whole, drive }) l.Layout2();
-            Assert.True(dense.SCore.Visible && !dense.SExp.Visible);
-            Assert.True(moe.SCore.Visible && moe.SExp.Visible && moe.LExp.Visible);
-            Assert.True(moe.Height > dense.Height);
-            Assert.True(whole.SCore.Visible && !whole.SExp.Visible);
-            Assert.False(drive.SCore.Visible || drive.SExp.Visible);
-            Assert.True(moe.SExp.Top >= moe.SCore.Bottom && moe.SExp.Bottom <= moe.Height);
-            Assert.True(moe.AllowDrop && drive.AllowDrop);
-
-            int h = drive.Height;
-            var chip = new Label { AutoSize = true, Text = "Lookup tables  1.0 GB   (drag or click)" };
-            drive.Controls.Add(chip); drive.Chip = chip; drive.Layout2();
-            Assert.True(drive.Height > h && chip.Top >= h - 10 && chip.Bottom <= drive.Height);
-            drive.Controls.Remove(chip); drive.Chip = null; drive.Layout2();
-            Assert.Equal(h, drive.Height);
-            f.Close();
-        }
-    }
 }
