@@ -317,7 +317,9 @@ partial class MainForm
 
     private void LayoutExpert()
     {
-        // Scrolling is reset first, as in Reflow, so the Top values set here are unscrolled.
+        // Scrolling is reset first, as in Reflow, so the Top values set here are unscrolled; the
+        // user's place is put back at the end (read negative, set positive).
+        Point keep = pgExpert.AutoScrollPosition;
         pgExpert.AutoScrollPosition = Point.Empty;
         // 138 is 14 + the 112-high license card + 12, so the cards sit below that card while it is
         // shown.
@@ -348,6 +350,7 @@ partial class MainForm
         lRigsNote.Visible = (tier >= 2 || IsHelper) && !IsMaster;
         // Release is offered only to a HELPER that has a claimIp.
         if (bRelease != null) { bRelease.Visible = IsHelper && claimIp != string.Empty; bRelease.Enabled = true; }
+        pgExpert.AutoScrollPosition = new Point(-keep.X, -keep.Y);
     }
 
     // ---- shared helpers --------------------------------------------------
