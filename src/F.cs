@@ -83,7 +83,9 @@ class LoadBar : Control
                 g.FillRectangle(lg, x, r.Y, seg, r.Height);
         }
 
+        // Setting Clip copies the region, so the saved copy is disposed once it is back.
         g.Clip = clip;
+        clip.Dispose();
         using (Font f = new Font("Segoe UI Semibold", h >= 20 ? 9f : 8.25f))
         using (SolidBrush sb = new SolidBrush(Th.Text))
         using (StringFormat sf = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center, Trimming = StringTrimming.EllipsisCharacter, FormatFlags = StringFormatFlags.NoWrap })
@@ -151,6 +153,8 @@ class LayerWindow : Form
                 // clamped to the ends.
                 if (p.Experts + p.Kept > 0) g.Rows[i].Cells[5].Value = splits[Math.Max(0, Math.Min(3, p.Split + 1))];
             } busy = false; };
+        // Filled once at open too, so the Expert parts column shows each layer's split before any edit.
+        reload();
         g.CellValueChanged += (s, e) => { if (busy || e.RowIndex < 0) return;
             string v = Convert.ToString(g.Rows[e.RowIndex].Cells[e.ColumnIndex].Value);
             LayerPlan p = m.Plan[e.RowIndex];
@@ -172,6 +176,8 @@ class LayerWindow : Form
         // The Fill grid is added before the docked hint and button, so those two take their space
         // first and the grid gets the rest.
         Controls.Add(g); Controls.Add(hint); Controls.Add(ok);
+        // The two fonts made here are the window's own, so they go with it.
+        Disposed += (s, e) => { Font.Dispose(); ok.Font.Dispose(); };
     }
 }
 

@@ -293,8 +293,8 @@ internal partial class MainForm : Form {
             foreach (KeyValuePair<string, Control> kv in Named()) {
                 Control c = kv.Value;
                 // Newlines are stored as a literal \n so each value stays on one line. LoadCfg
-                // turns them back. ComboBoxes are stored by index, and numbers in invariant
-                // culture.
+                // turns them back in multi-line boxes only, so a path's "\new" stays as it is.
+                // ComboBoxes are stored by index, and numbers in invariant culture.
                 string v = c is TextBox ? ((TextBox)c).Text.Replace("\r\n", "\\n")
                          : c is ComboBox ? ((ComboBox)c).SelectedIndex.ToString()
                          : c is NumericUpDown ? ((NumericUpDown)c).Value.ToString(CultureInfo.InvariantCulture)
@@ -406,7 +406,7 @@ internal partial class MainForm : Form {
             // Keys that match no control are ignored. A malformed value skips just that key.
             if (!map.TryGetValue(k, out c)) continue;
             try {
-                if (c is TextBox) ((TextBox)c).Text = val.Replace("\\n", "\r\n");
+                if (c is TextBox) ((TextBox)c).Text = ((TextBox)c).Multiline ? val.Replace("\\n", "\r\n") : val;
                 else if (c is ComboBox) { int sel = int.Parse(val); if (sel >= 0 && sel < ((ComboBox)c).Items.Count) ((ComboBox)c).SelectedIndex = sel; }
                 else if (c is NumericUpDown) { NumericUpDown u = (NumericUpDown)c; u.Value = Math.Max(u.Minimum, Math.Min(u.Maximum, decimal.Parse(val, CultureInfo.InvariantCulture))); }
                 else if (c is RadioButton) { if (val == "1") ((RadioButton)c).Checked = true; }

@@ -274,9 +274,9 @@ internal partial class MainForm : Form
     private string PrimeKey()
     {
         var used = Used(); int outAt = OutputLoc();
-        // Model path plus each helper's core layers and output flag. NeedPrime primes again only
-        // when this differs from the last primed key.
-        return model.Path + "#" + string.Join(";", rigs.Where(r => r.Rpc != string.Empty).Select(r => r.Name + ":" + string.Join(",", Plan.Where(x => x.CoreAt >= 0 && used[x.CoreAt].Remote && used[x.CoreAt].Host == r.Rpc).Select(x => x.Layer.ToString()).ToArray()) + (outAt >= 0 && used[outAt].Remote && used[outAt].Host == r.Rpc ? ",out" : string.Empty)).ToArray());
+        // Model path plus each helper's layers (core or experts there, as PrimeHelpers picks them)
+        // and output flag. NeedPrime primes again only when this differs from the last primed key.
+        return model.Path + "#" + string.Join(";", rigs.Where(r => r.Rpc != string.Empty).Select(r => r.Name + ":" + string.Join(",", Plan.Where(x => new[] { x.CoreAt, x.Experts > 0 ? x.ExpAt : -1 }.Any(i => i >= 0 && used[i].Remote && used[i].Host == r.Rpc)).Select(x => x.Layer.ToString()).ToArray()) + (outAt >= 0 && used[outAt].Remote && used[outAt].Host == r.Rpc ? ",out" : string.Empty)).ToArray());
     }
     private bool NeedPrime() { return kNetOpt != null && kNetOpt.Checked && kRpcCache != null && kRpcCache.Checked && IsMaster && HelpersInPlan() && primedKey != PrimeKey(); }
     private void PrimeHelpers(Action then)

@@ -65,16 +65,17 @@ internal partial class MainForm
             p.WaitForExit(30000);
             if (p.ExitCode == 0)
             {
-                // Firewall state is recorded only when the elevated script exits with 0. fwFor
-                // keeps the exe path, so a copy run from another path is asked again (see the fwOk
-                // test in PoolSteps).
+                // Firewall state is recorded, and the rules reported added, only when the elevated
+                // script exits with 0. fwFor keeps the exe path, so a copy run from another path is
+                // asked again (see the fwOk test in PoolSteps).
                 fwDone = true;
                 fwBlocked = false;
                 fwFor = Application.ExecutablePath;
                 SaveCfg(Path.Combine(CfgDir, "settings.ini"));
+                PoolLog("Firewall rules added (LAN only).");
+                Status("Firewall rules added: pool ports open to your local network only.", Th.Good);
             }
-            PoolLog("Firewall rules added (LAN only).");
-            Status("Firewall rules added: pool ports open to your local network only.", Th.Good);
+            else Status("Firewall rules not added: the script ended with code " + p.ExitCode + ".", Th.Warn);
         }
         catch (Exception ex)
         {
@@ -292,7 +293,10 @@ internal partial class MainForm
                 bool cur = ReferenceEquals(s, next);
                 l.Text = (s.Done ? "✓   " : cur ? "→   " : "•   ") + (i + 1) + ".  " + s.Text;
                 l.ForeColor = s.Done ? Th.Good : cur ? Th.Accent : Th.Muted;
+                // Each label owns its font, so the one it replaces is disposed.
+                Font was = l.Font;
                 l.Font = new Font("Segoe UI", 9.75f, cur ? FontStyle.Bold : FontStyle.Regular);
+                was.Dispose();
             }
         }
         if (next == null)

@@ -175,7 +175,7 @@ partial class MainForm : Form
             cnt[ram] += toRam; cnt[drv] += give - toRam;
         }
         // A hand-made layout must not be replaced by AutoPlaceKeepUser.
-        customOrder = false;
+        customOrder = true;
         PlanFromCounts();
         RefreshAll();
     }

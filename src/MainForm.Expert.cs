@@ -460,22 +460,21 @@ partial class MainForm
 
     private void SetMode(bool startup = false)
     {
-        // Without tier 2, MASTER falls back to Not in a pool. Setting loading stops that change
-        // from calling SetMode again through CheckedChanged.
+        // Without tier 2, MASTER falls back to Not in a pool, and the rest of this method then
+        // stops the old role as for Not in a pool. Setting loading stops that change from calling
+        // SetMode again through CheckedChanged.
         if (tier < 2 && rMaster.Checked)
         {
             loading = true; rOff.Checked = true; loading = false;
             // At startup the fallback is silent, with no license dialog.
             if (!startup) { ShowLicense(); }
-            return;
         }
         // The key is checked after PoolNet.Normal, and fewer than 20 characters counts as no key.
+        // The fallback to Not in a pool goes on in the same way.
         if (!rOff.Checked && PoolNet.Normal(tPoolKey.Text).Length < 20)
         {
             MessageBox.Show(this, "Set a pool key first (press New key on the first rig, then copy it to the others).");
             loading = true; rOff.Checked = true; loading = false;
-            UpdateHelperBanner();
-            return;
         }
         // The agent is stopped first and only started again once the mode has settled below, so it
         // never runs with the old role.

@@ -336,6 +336,9 @@ internal partial class MainForm
                 // The output handlers may still be appending, so the text is read under the same
                 // lock.
                 string o; lock (all) o = all.ToString();
+                // The run is over, so its process handle is let go here; the Stop button's Kill on
+                // it then throws and is caught.
+                int code = p.ExitCode; p.Dispose();
                 if (qualityStop) throw new Exception("stopped");
                 var m = Regex.Match(o, @"Final estimate:\s*PPL\s*=\s*([\d.]+)");
                 if (!m.Success)
@@ -343,7 +346,7 @@ internal partial class MainForm
                     // The last line that looks like an error is shown as the reason; if there is
                     // none, the exit code is shown.
                     string bad = o.Split('\n').Where(l => Regex.IsMatch(l, @"error|failed|invalid|not enough", RegexOptions.IgnoreCase)).Select(l => l.Trim()).LastOrDefault();
-                    throw new Exception("llama-perplexity gave no result" + (bad != null ? ": " + bad : " (exit code " + p.ExitCode + ")"));
+                    throw new Exception("llama-perplexity gave no result" + (bad != null ? ": " + bad : " (exit code " + code + ")"));
                 }
                 ppl[c] = double.Parse(m.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture);
             }

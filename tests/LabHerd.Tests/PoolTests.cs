@@ -210,6 +210,22 @@ public class PoolTests
             Kit.Click(f, "Not in a pool");
             Assert.False(PoolNet.CanConnect("127.0.0.2", 47900, 1000));
             Assert.Equal("Not in a pool.", Kit.Get<Label>(f, "lShare").Text);
+            // From HELPER, MASTER without a licence and, on Pro, MASTER after the key was cut both
+            // fall back to Not in a pool and stop the agent.
+            Kit.Click(f, "HELPER (slave)");
+            Kit.OnDialog = d => { if (d.GetType().Name != "LicenseForm") return false; d.Close(); return true; };
+            Kit.Click(f, "MASTER");
+            Kit.OnDialog = d => false;
+            Assert.False(PoolNet.CanConnect("127.0.0.2", 47900, 1000));
+            Assert.Equal("Not in a pool.", Kit.Get<Label>(f, "lShare").Text);
+            Kit.Click(f, "HELPER (slave)");
+            Kit.Get<TextBox>(f, "tPoolKey").Text = "too-short";
+            Kit.Set(f, "tier", 2);
+            Kit.Click(f, "MASTER");
+            Kit.Set(f, "tier", 0);
+            Assert.True(off.Checked);
+            Assert.False(PoolNet.CanConnect("127.0.0.2", 47900, 1000));
+            Kit.Get<TextBox>(f, "tPoolKey").Text = Key;
             // A port already taken.
             taken.Start();
             Kit.Click(f, "HELPER (slave)");
@@ -564,7 +580,7 @@ public class PoolTests
     public void PrimeAsksTheHelperToReadItsPartFromItsOwnCopy()
     {
         string model = Path.Combine(Kit.TempDir("pool-model"), "pool-model.gguf"), lib = Kit.TempDir("pool-lib");
-        GgufFile.Model(model);
+        GgufFile.Model(model, moe: true);
         MainForm h = null, m = null;
         try
         {
@@ -586,6 +602,10 @@ public class PoolTests
             Kit.Call(m, "PrimeHelpers", (Action)(() => done = true));
             Assert.True(Kit.Until(() => done));
             Assert.Contains("Network optimizer: rigB: its part (0 GB) comes from its own copy", log.Text);
+            // Only a local layer's experts moved onto the helper: it is primed again.
+            var used = (List<Gpu>)Kit.Call(m, "Used");
+            m.Plan.First(x => x.CoreAt < 0 || !used[x.CoreAt].Remote).ExpAt = used.FindIndex(g => g.Remote);
+            Assert.True((bool)Kit.Call(m, "NeedPrime"));
         }
         finally { Kill(h); Done(m, h); }
     }

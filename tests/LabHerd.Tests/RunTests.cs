@@ -319,6 +319,7 @@ public class RunTests
         {
             Ctl<NumericUpDown>(f, "nBatch").Value = 1024;
             Ctl<NumericUpDown>(f, "nThreads").Value = 3;
+            Ctl<TextBox>(f, "tLibrary").Text = @"D:\models\new";      // a folder name starting with n
             f.Plan[f.Plan.Count - 1].CoreAt = -1;       // one layer and layer 0's experts moved to RAM by hand
             f.Plan[0].ExpAt = -1;
             Kit.Call(f, "CountsFromPlan"); Kit.Call(f, "RefreshAll");
@@ -350,6 +351,7 @@ public class RunTests
             Kit.Click(g, "Load setup");
             Assert.Equal("Setup loaded.", Kit.Status(g));
             Assert.Equal(before, Cmd(g));
+            Assert.Equal(@"D:\models\new", Ctl<TextBox>(g, "tLibrary").Text);
         }
         finally { Done(g); }
     }

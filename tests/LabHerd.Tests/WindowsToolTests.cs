@@ -67,6 +67,15 @@ public class WindowsToolTests
             {
                 Button step = Kit.Get<Button>(f, "bStep");
                 Assert.True(Kit.Until(() => step.Text == "Allow in firewall"), step.Text);
+                // netsh refusing, as it does without elevation: the status says nothing was added.
+                string refuses = Kit.TempDir("netsh-refuses"), path = Environment.GetEnvironmentVariable("PATH");
+                File.WriteAllText(Path.Combine(refuses, "netsh"), "#!/bin/sh\necho 'The requested operation requires elevation.'\nexit 1\n");
+                using (var chmod = Process.Start("chmod", "+x " + Path.Combine(refuses, "netsh"))) chmod.WaitForExit();
+                Environment.SetEnvironmentVariable("PATH", refuses + ":" + path);
+                Kit.Click(step);
+                Environment.SetEnvironmentVariable("PATH", path);
+                Assert.Equal("Firewall rules not added: the script ended with code 1.", Kit.Status(f));
+                Assert.False(Kit.Get<bool>(f, "fwDone"));
                 Kit.Click(step);
                 Assert.True(Kit.Until(() => Kit.Status(f).StartsWith("Firewall rules added")), Kit.Status(f));
                 Assert.Contains(Kit.Dialogs, d => d.Contains("reach this rig's pool ports"));
