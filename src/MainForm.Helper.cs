@@ -28,7 +28,7 @@ partial class MainForm : Form
                 Version = VERSION,
                 Key = delegate { return poolKeyCache; },
                 Name = delegate { return rigNameCache; },
-                Log = (Action<string>)PoolLog,
+                Log = PoolLog,
                 Status = delegate
                 {
                     Dictionary<string, object> s;
@@ -49,9 +49,9 @@ partial class MainForm : Form
                     }
                     return s;
                 },
-                Control = (Func<string, string, Dictionary<string, object>, Dictionary<string, object>>)PoolControl,
-                Chat = (Func<string, string>)ChatLocal,
-                Hash = (Func<string, string>)HashLocal
+                Control = PoolControl,
+                Chat = ChatLocal,
+                Hash = HashLocal
             };
             agent.Start();
             lShare.Tag = "fixed"; lShare.ForeColor = Th.Good; ShowShare();
