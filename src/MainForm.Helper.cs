@@ -45,7 +45,7 @@ partial class MainForm : Form
                     {
                         long rx, tx; string rh;
                         lock (this) rh = rpcHost;
-                        if (PoolNet.NicBytes(rh, out rx, out tx)) s["rx"] = tx;
+                        if (PoolNet.NicBytes(rh, out tx, out rx)) s["rx"] = rx;
                     }
                     return s;
                 },
