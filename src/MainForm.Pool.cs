@@ -243,7 +243,7 @@ partial class MainForm {
             bool reconnected = false, dropped = false, rejoined = false;
             foreach (PoolRig r in helpers) {
                 try {
-                    Dictionary<string, object> st = PoolNet.Parse(CallRig(r, key, "status", (Dictionary<string, object>)null, 8000));
+                    Dictionary<string, object> st = PoolNet.Parse(CallRig(r, key, "status", null, 8000));
                     bool lending = PoolNet.S(st, "helper").ToLower() == "true";
                     string master = PoolNet.S(st, "master");
                     if (!r.Online) news.Add(r.Name + " is back online.");
