@@ -346,12 +346,11 @@ internal partial class MainForm
             rigs.Remove(r);
             if (r.Role == 1)
             {
-                PoolRig rr = r;
                 // Release is fire-and-forget: errors are ignored and the rig leaves the list
                 // either way.
                 Task.Factory.StartNew(() =>
                 {
-                    try { CallRig(rr, key, "release", Who(), 8000); } catch { }
+                    try { CallRig(r, key, "release", Who(), 8000); } catch { }
                 });
             }
         }
