@@ -49,17 +49,16 @@ partial class MainForm : Form
             else if (d == n)   { ln.Col = Th.RamColor; ln.Title = "RAM   " + ramTotal.ToString("0") + " GB"; ln.Sub = "System memory  -  " + nRamBw.Value + " GB/s"; }
             else               { ln.Col = Th.DriveColor; ln.Title = "Drive"; ln.Sub = (lDrive.Text.Replace("Model drive:", "").Trim() == "-" ? "SSD / NVMe" : lDrive.Text.Replace("Model drive:", "").Trim()) + "  -  " + nDiskBw.Value + " GB/s"; }
             ln.SCore.Fill = ln.SExp.Fill = ln.Col;
-            Lane lane = ln;
             // The loading flag keeps slider values set by code from being taken as a user drag
             // that re-plans.
-            ln.SCore.ValueChanged += delegate { if (!loading) OnSlider(lane, true); };
-            ln.SExp.ValueChanged  += delegate { if (!loading) OnSlider(lane, false); };
+            ln.SCore.ValueChanged += delegate { if (!loading) OnSlider(ln, true); };
+            ln.SExp.ValueChanged  += delegate { if (!loading) OnSlider(ln, false); };
             if (ln.IsRam || ln.IsDrive)
             {
                 ln.DragEnter += delegate(object s, DragEventArgs e) { e.Effect = e.Data.GetDataPresent(typeof(string)) ? DragDropEffects.Move : DragDropEffects.None; };
                 // -1 stands for RAM and -2 for the drive, the same codes the plan uses for CoreAt
                 // and ExpAt.
-                ln.DragDrop  += delegate { tablesAt = lane.IsDrive ? -2 : -1; RefreshAll(); };
+                ln.DragDrop  += delegate { tablesAt = ln.IsDrive ? -2 : -1; RefreshAll(); };
             }
             lanes.Add(ln);
             board.Controls.Add(ln);
