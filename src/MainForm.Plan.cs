@@ -28,8 +28,8 @@ partial class MainForm : Form
         board.Controls.Clear();
         lanes.Clear();
 
-        List<Gpu> gpus = Used();
-        int n = gpus.Count;
+        List<Gpu> gs = Used();
+        int n = gs.Count;
         // Count arrays hold one slot per device, then RAM at index n and the drive at n+1, the
         // same layout that OnSlider and PlanFromCounts use.
         cCnt = new int[n + 2];
@@ -37,15 +37,15 @@ partial class MainForm : Form
         for (int d = 0; d < n + 2; d++)
         {
             Lane ln = new Lane { Dest = d, IsRam = d == n, IsDrive = d == n + 1 };
-            if (d < n && gpus[d].Remote)
+            if (d < n && gs[d].Remote)
             {
-                Gpu g = gpus[d];
+                Gpu g = gs[d];
                 ln.Whole = true;
                 ln.Col = g.Kind == "CPU" ? Th.Mix(Th.RamColor, Th.Brand2, 0.35) : Th.GpuColors[d % Th.GpuColors.Length];
                 ln.Title = (g.Kind == "CPU" ? "Helper RAM" : ShortGpu(g.Name)) + "   " + g.TotalGB.ToString("0") + " GB";
                 ln.Sub = "on helper " + g.Rig + "  -  " + g.BwGBs.ToString("0") + " GB/s";
             }
-            else if (d < n) { ln.Col = Th.GpuColors[d % Th.GpuColors.Length]; ln.Title = Regex.Replace(gpus[d].Id, @"\[.*\]", "") + "   " + gpus[d].TotalGB.ToString("0") + " GB"; ln.Sub = gpus[d].Name + "  -  " + gpus[d].BwGBs.ToString("0") + " GB/s"; }
+            else if (d < n) { ln.Col = Th.GpuColors[d % Th.GpuColors.Length]; ln.Title = Regex.Replace(gs[d].Id, @"\[.*\]", "") + "   " + gs[d].TotalGB.ToString("0") + " GB"; ln.Sub = gs[d].Name + "  -  " + gs[d].BwGBs.ToString("0") + " GB/s"; }
             else if (d == n)   { ln.Col = Th.RamColor; ln.Title = "RAM   " + ramTotal.ToString("0") + " GB"; ln.Sub = "System memory  -  " + nRamBw.Value + " GB/s"; }
             else               { ln.Col = Th.DriveColor; ln.Title = "Drive"; ln.Sub = (lDrive.Text.Replace("Model drive:", "").Trim() == "-" ? "SSD / NVMe" : lDrive.Text.Replace("Model drive:", "").Trim()) + "  -  " + nDiskBw.Value + " GB/s"; }
             ln.SCore.Fill = ln.SExp.Fill = ln.Col;
@@ -76,7 +76,7 @@ partial class MainForm : Form
         // The previous flag is saved and restored rather than cleared, so a caller that already
         // set loading keeps it set.
         bool was = loading; loading = true;
-        List<Gpu> gpus = Used();
+        List<Gpu> gs = Used();
         Action<ComboBox, string[], IEnumerable<Gpu>> refill = delegate(ComboBox c, string[] first, IEnumerable<Gpu> devs)
         {
             string keep = Convert.ToString(c.SelectedItem);
@@ -88,22 +88,22 @@ partial class MainForm : Form
             int i = c.Items.IndexOf(keep);
             c.SelectedIndex = i >= 0 ? i : 0;
         };
-        refill(cDraftDev, new string[] { "automatic" }, gpus);
-        refill(cMmprojDev, new string[] { "automatic (first GPU)", "this rig's RAM (CPU)" }, gpus);
+        refill(cDraftDev, new string[] { "automatic" }, gs);
+        refill(cMmprojDev, new string[] { "automatic (first GPU)", "this rig's RAM (CPU)" }, gs);
         // Only this rig's devices are offered for the output layer.
-        refill(cOutWhere, new string[] { "automatic (llama.cpp: the last GPU)", "this rig's RAM" }, gpus.Where(g => !g.Remote));
+        refill(cOutWhere, new string[] { "automatic (llama.cpp: the last GPU)", "this rig's RAM" }, gs.Where(g => !g.Remote));
         loading = was;
     }
 
-    // -1 = automatic (or not found); anything else is a gpus[] index.
+    // -1 = automatic (or not found); anything else is a Used() index.
     int DevPick(ComboBox c, int fixedItems)
     {
         if (c == null || c.SelectedIndex < fixedItems) return -1;
         // The device is taken to be the first space-separated word of the label, so a label must
         // begin with the Id.
         string id = Convert.ToString(c.SelectedItem).Split(' ')[0];
-        List<Gpu> gpus = Used();
-        for (int i = 0; i < gpus.Count; i++) if (gpus[i].Id == id) return i;
+        List<Gpu> gs = Used();
+        for (int i = 0; i < gs.Count; i++) if (gs[i].Id == id) return i;
         return -1;
     }
     int DraftLoc() { return DevPick(cDraftDev, 1); }     // -1 = automatic
