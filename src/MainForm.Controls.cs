@@ -115,22 +115,22 @@ internal partial class MainForm : Form
             g.TextRenderingHint = TextRenderingHint.AntiAliasGridFit;
             using (var fT = new Font("Segoe UI Black", 21f, FontStyle.Bold))
             {
-                string repT = "Lab", verT = "Herd";
+                string labT = "Lab", herdT = "Herd";
                 // Typographic measuring leaves no side padding, so "Herd" sits right after "Lab"
                 // as one word.
                 var sf = StringFormat.GenericTypographic;
-                SizeF sRep = g.MeasureString(repT, fT, 1000, sf), sVer = g.MeasureString(verT, fT, 1000, sf);
-                using (var wb = new SolidBrush(Color.White)) g.DrawString(repT, fT, wb, 20f, 13f, sf);
-                float vx = 20f + sRep.Width + 1f;
-                using (var vb = new LinearGradientBrush(new RectangleF(vx, 13f, sVer.Width + 1f, sVer.Height + 1f),
+                SizeF sLab = g.MeasureString(labT, fT, 1000, sf), sHerd = g.MeasureString(herdT, fT, 1000, sf);
+                using (var wb = new SolidBrush(Color.White)) g.DrawString(labT, fT, wb, 20f, 13f, sf);
+                float herdX = 20f + sLab.Width + 1f;
+                using (var gb = new LinearGradientBrush(new RectangleF(herdX, 13f, sHerd.Width + 1f, sHerd.Height + 1f),
                     Th.Brand1, Th.Brand2, LinearGradientMode.Horizontal))
-                    g.DrawString(verT, fT, vb, vx, 13f, sf);
+                    g.DrawString(herdT, fT, gb, herdX, 13f, sf);
                 // Extra width is the gap before the tagline.
-                sVer = new SizeF(sVer.Width + 6f, sVer.Height);
+                sHerd = new SizeF(sHerd.Width + 6f, sHerd.Height);
                 using (var fT2 = new Font("Segoe UI", 9.5f))
                 using (var tb = new SolidBrush(Color.FromArgb(160, 170, 190)))
                     g.DrawString("Built for local home labs.   Every GPU, RAM and SSD in your lab, herded into one model.",
-                        fT2, tb, vx + sVer.Width + 10f, 26f);
+                        fT2, tb, herdX + sHerd.Width + 10f, 26f);
             }
         };
         bTheme = new Button
