@@ -141,7 +141,7 @@ internal partial class MainForm : Form {
         // helpers it is only "--list-devices".
         var probeArgs = (rpcEndpoints.Count > 0 ? "--rpc " + string.Join(",", rpcEndpoints.ToArray()) + " " : "")
             + "--list-devices";
-        var cmd = Hw.Shell(exe, probeArgs, tLlama.Text, 90000, RocmBin());
+        var listOut = Hw.Shell(exe, probeArgs, tLlama.Text, 90000, RocmBin());
         // the build of THIS rig's llama.cpp, so the helpers can be checked
         // against it (llama-server accepts --version)
         var verOut = Hw.Shell(exe, "--version", tLlama.Text, 30000, RocmBin());
@@ -164,7 +164,7 @@ internal partial class MainForm : Form {
         // 1024 gives GB, so 24560 MiB becomes 23.98 GB. When a saved device list is being
         // restored, only the listed IDs are ticked, and helper (RPC) devices are always ticked.
         // Otherwise a device keeps its earlier tick, and a newly seen one starts ticked.
-        foreach (Match m in Regex.Matches(cmd, @"^\s*(\S+):\s*(.+?)\s*\((\d+) MiB,\s*(\d+) MiB free\)", RegexOptions.Multiline)) {
+        foreach (Match m in Regex.Matches(listOut, @"^\s*(\S+):\s*(.+?)\s*\((\d+) MiB,\s*(\d+) MiB free\)", RegexOptions.Multiline)) {
             gpus.Add(new Gpu {
                 Id = m.Groups[1].Value,
                 Name = m.Groups[2].Value,
@@ -175,7 +175,7 @@ internal partial class MainForm : Form {
             });
         }
         // helper devices (RPC0..RPCn) come with one or more lines of their own
-        foreach (Match m in Regex.Matches(cmd, @"^\s*(RPC\S*?)\s*:\s*(.*)$", RegexOptions.Multiline)) {
+        foreach (Match m in Regex.Matches(listOut, @"^\s*(RPC\S*?)\s*:\s*(.*)$", RegexOptions.Multiline)) {
             var id = m.Groups[1].Value;
             if (gpus.Any(g => g.Id == id)) continue;
             var mr = Regex.Match(m.Groups[2].Value, @"\((\d+) MiB(?:,\s*(\d+) MiB free)?\)");
@@ -188,8 +188,8 @@ internal partial class MainForm : Form {
         // look like errors are kept. If none match, the first 200 characters of the output are
         // kept, with runs of whitespace collapsed.
         rpcProblem = ""; if (rpcEndpoints.Count > 0 && !gpus.Any(g => g.Remote)) {
-            var lines = cmd.Split('\n').Select(x => x.Trim()).Where(x => Regex.IsMatch(x, @"rpc|RPC|handshake|mismatch|fail|error|refused|timed out", RegexOptions.IgnoreCase)).Take(4).ToArray();
-            rpcProblem = lines.Length > 0 ? string.Join(" | ", lines) : Regex.Replace(cmd.Trim(), @"\s+", " ").Substring(0, Math.Min(200, Regex.Replace(cmd.Trim(), @"\s+", " ").Length));
+            var lines = listOut.Split('\n').Select(x => x.Trim()).Where(x => Regex.IsMatch(x, @"rpc|RPC|handshake|mismatch|fail|error|refused|timed out", RegexOptions.IgnoreCase)).Take(4).ToArray();
+            rpcProblem = lines.Length > 0 ? string.Join(" | ", lines) : Regex.Replace(listOut.Trim(), @"\s+", " ").Substring(0, Math.Min(200, Regex.Replace(listOut.Trim(), @"\s+", " ").Length));
             PoolLog("llama.cpp on this rig could not use the helpers (" + string.Join(", ", rpcEndpoints.ToArray()) + "). It said: " + rpcProblem);
             PoolLog(RpcAdvice());
             rpcUnreachable = true;
@@ -206,7 +206,7 @@ internal partial class MainForm : Form {
         if (gpus.Count == 0 && Rocm.Needed(tLlama.Text) && RocmBin() == null)
             Status("This is llama.cpp's AMD (ROCm) build: it needs your ROCm folder. Download TheRock for your cards (gfx103X for V620 / W6800), then set ROCm (AMD) above.", Th.Bad);
         else if (gpus.Count == 0)
-            Status("llama.cpp found no GPU (CPU + RAM only). " + Regex.Replace(cmd.Trim(), @"\s+", " ").Substring(0, Math.Min(140, Regex.Replace(cmd.Trim(), @"\s+", " ").Length)), Th.Warn);
+            Status("llama.cpp found no GPU (CPU + RAM only). " + Regex.Replace(listOut.Trim(), @"\s+", " ").Substring(0, Math.Min(140, Regex.Replace(listOut.Trim(), @"\s+", " ").Length)), Th.Warn);
         else
             Status("Found " + gpus.Count(g => !g.Remote) + " GPU(s) with " + gpus.Where(g => !g.Remote).Sum(g => g.TotalGB).ToString("0") + " GB"
                 + (gpus.Any(g => g.Remote) ? " + " + gpus.Count(g => g.Remote) + " helper device(s) with " + gpus.Where(g => g.Remote).Sum(g => g.TotalGB).ToString("0") + " GB" : "")
