@@ -20,12 +20,12 @@ partial class MainForm : Form {
   /// means a flag with no value.
   /// </summary>
   List<string> Finish(List<string[]> pairs) {
-    var experts = pairs.Where(x => x[0]=="-ot").Select(x => x[1]).ToList();
+    var otValues = pairs.Where(x => x[0]=="-ot").Select(x => x[1]).ToList();
     var args = new List<string>();
     bool put = false;
     var dropped = new List<string>();
     foreach (var p in pairs) {
-      if (p[0]=="-ot") { if (!put) { args.Add("-ot"); args.Add(string.Join(",", experts.ToArray())); put = true; } }
+      if (p[0]=="-ot") { if (!put) { args.Add("-ot"); args.Add(string.Join(",", otValues.ToArray())); put = true; } }
       else if (!LlamaHas(p[0])) dropped.Add(p[0]);
       else { args.Add(p[0]); if (p[1]!=null) args.Add(p[1]); }
     }
@@ -152,8 +152,8 @@ partial class MainForm : Form {
   void SampleLive() {
     DateTime now = DateTime.Now;
     // what we are sending to helpers (each tick)
-    long out1, in1; PoolNet.Nic e = Nic(cNicXfer);
-    if (PoolNet.NicBytes(e != null ? e.Ip : string.Empty, out out1, out in1)) {
+    long out1, in1; PoolNet.Nic nic = Nic(cNicXfer);
+    if (PoolNet.NicBytes(nic != null ? nic.Ip : string.Empty, out out1, out in1)) {
       // Samples closer than 0.2 s apart are skipped, and a counter that goes backwards gives 0,
       // not a negative rate.
       if (netLast >= 0) { double dt = (now - netLastT).TotalSeconds; if (dt > 0.2) netRate = Math.Max(0, (out1 - netLast) / dt); }
@@ -256,8 +256,8 @@ partial class MainForm : Form {
     if (m == null) return;
     m.Stops.Clear(); m.Hops.Clear();
     if (model == null || Plan.Count == 0) { m.CoreCol = new Color[0]; m.Invalidate(); return; }
-    List<Gpu> used = Used(); List<Tier> tt = Tiers(); int n = used.Count; double GB = 1024.0 * 1024 * 1024;
-    int outAt = OutputLoc(), dd = DraftLoc();
+    List<Gpu> used = Used(); List<Tier> tt = Tiers(); int n = used.Count;
+    int outAt = OutputLoc(), draftAt = DraftLoc();
     m.CoreCol = Plan.Select(r => LocColor(r.CoreAt)).ToArray();
     m.ExpCol  = Plan.Select(r => LocColor(r.Experts > 0 ? r.ExpAt : r.CoreAt)).ToArray();
     string me = tRigName != null && tRigName.Text.Trim() != string.Empty ? tRigName.Text.Trim() : Environment.MachineName;
@@ -272,7 +272,7 @@ partial class MainForm : Form {
       var extra = new List<string>();
       // && binds tighter than ||. Output goes on RAM when OutputLoc is negative.
       if (loc >= 0 && loc == outAt || loc == -1 && outAt < 0) extra.Add("output");
-      if (loc >= 0 && loc == dd) extra.Add("draft/MTP");
+      if (loc >= 0 && loc == draftAt) extra.Add("draft/MTP");
       if (loc == -1) extra.Add("embeddings");
       string nm = loc >= 0 ? (used[loc].Remote ? (used[loc].Kind=="CPU" ? "RAM" : ShortGpu(used[loc].Name)) : used[loc].Id + " " + ShortGpu(used[loc].Name)) : (loc == -1 ? "RAM" : "Drive");
       // The drive has no capacity. Bad allows 0.05 GB of rounding before it calls a place too
@@ -304,7 +304,7 @@ partial class MainForm : Form {
     double rtt = lnic != null && lnic.Bps >= 10000000000L ? 1.2 : 3.5;   // 10 GbE LAN vs anything else
     foreach (int loc in DevOrder()) {
       if (!Plan.Any(r => r.CoreAt == loc || (r.Experts > 0 && r.ExpAt == loc))) {
-        if (loc != outAt && loc != dd) continue;   // a helper hosting only the output/MTP still gets a stop so the hop is real
+        if (loc != outAt && loc != draftAt) continue;   // a helper hosting only the output/MTP still gets a stop so the hop is real
       }
       string h = used[loc].Remote ? used[loc].Host : "local";
       // A new stop starts only when the host changes. Consecutive devices on one host share a
