@@ -248,10 +248,10 @@ partial class MainForm : Form {
     if (cacheMiB > 0) {
       double hostGB = HostExpertGB();
       hitFrac = HitEst((cacheMiB / 1024.0) / Math.Max(0.1, hostGB));
-      double dsk = Plan.Where(r => r.Experts > 0 && r.ExpAt == -1).Sum(r => r.Experts / gb * frac);
-      double dsk3 = Plan.Where(r => r.Experts > 0 && r.ExpAt == -2).Sum(r => r.Experts / gb * frac);
-      rdRam -= dsk * hitFrac; rdDisk -= dsk3 * hitFrac; cacheGB = (dsk + dsk3) * hitFrac;
-      rdRam += dsk * (1 - hitFrac) * (1 - CpuShare);
+      double ramExpGB = Plan.Where(r => r.Experts > 0 && r.ExpAt == -1).Sum(r => r.Experts / gb * frac);
+      double driveExpGB = Plan.Where(r => r.Experts > 0 && r.ExpAt == -2).Sum(r => r.Experts / gb * frac);
+      rdRam -= ramExpGB * hitFrac; rdDisk -= driveExpGB * hitFrac; cacheGB = (ramExpGB + driveExpGB) * hitFrac;
+      rdRam += ramExpGB * (1 - hitFrac) * (1 - CpuShare);
     }
     Tier ram = tiers[u.Count], disk = tiers[u.Count + 1];
     // Share of RAM contents that do not fit. Used 40 with cap 32 gives 0.2 of RAM reads moved to
@@ -270,8 +270,7 @@ partial class MainForm : Form {
     // of the same rig.
     t += 0.0003 * Plan.Count(r => r.Experts > 0 && r.CoreAt >= 0 && r.ExpAt >= 0 && r.CoreAt != r.ExpAt && u[r.CoreAt].Remote && SameRig(r.CoreAt, r.ExpAt));
     if (cacheGB > 0) {
-      var home0 = u.Where(g => !g.Remote).ToList();
-      t += cacheGB / (home0.Average(g => g.BwGBs) * 0.55);
+      t += cacheGB / (u.Where(g => !g.Remote).Average(g => g.BwGBs) * 0.55);
     }
     t += rdRam / ((double)nRamBw.Value * 0.6);
     t += rdDisk * rf / ((double)nRamBw.Value * 0.6) + rdDisk * (1 - rf) / ((double)nDiskBw.Value * (model.IsMoE ? 0.35 : 0.8));
@@ -301,24 +300,24 @@ partial class MainForm : Form {
         ? " (~" + Math.Max(1.0, helperGB * 8.6 / (nic.Bps / 1e9) / 60.0).ToString("0") + " min)" : "") + (kRpcCache != null && kRpcCache.Checked ? ", cached after" : "");
     }
     tps = 1.0 / t;
-    bool over2 = Enumerable.Range(0, u.Count).Any(i => tiers[i].UsedGB > tiers[i].CapGB + 0.001);
+    bool gpuTooFull = Enumerable.Range(0, u.Count).Any(i => tiers[i].UsedGB > tiers[i].CapGB + 0.001);
     // From here rdDisk holds only reads not served from cached RAM.
     rdDisk *= (1 - rf);
-    if (over2) { verdict = "Will not load: a GPU is too full"; col = Th.Bad; notes.Add("Drag the red lane's sliders left (or press Auto place)."); }
+    if (gpuTooFull) { verdict = "Will not load: a GPU is too full"; col = Th.Bad; notes.Add("Drag the red lane's sliders left (or press Auto place)."); }
     else if (rdDisk > 0.05) { verdict = tps >= 2 ? "Works, limited by the drive" : "Slow: reads a lot from the drive"; col = tps >= 2 ? Th.Warn : Th.Bad; notes.Add(rdDisk.ToString("0.0") + " GB per token from the drive. More RAM or a faster NVMe helps most."); }
     else if (netT > 0.01 && rdRam <= 0.01) { verdict = tps >= 8 ? "Good: GPUs + helper RAM" : "OK: helper RAM sets the pace"; col = tps >= 8 ? Th.Good : Th.Warn; notes.Add(netT.ToString("0.0") + " GB per token from the helpers' RAM: their RAM speed sets the pace."); }
     else if (rdRam > 0.01) { verdict = tps >= 8 ? "Good: GPUs + RAM" : "OK: limited by RAM speed"; col = tps >= 8 ? Th.Good : Th.Warn; notes.Add(rdRam.ToString("0.0") + " GB per token from RAM: RAM speed and CPU cores set the pace."); }
     else { verdict = hops > 0 ? "Fast: GPUs on every rig" : "Fast: everything on GPUs"; col = Th.Good; notes.Add("Everything that is read per token is on GPUs" + (hops > 0 ? " (this rig's and the helpers')." : ".")); }
-    if (cacheMiB > 0 && !over2) notes.Insert(0, "Expert shelf: about " + (hitFrac * 100).ToString("0") + "% of expert reads come from the GPU (estimate)"
+    if (cacheMiB > 0 && !gpuTooFull) notes.Insert(0, "Expert shelf: about " + (hitFrac * 100).ToString("0") + "% of expert reads come from the GPU (estimate)"
       + (ExpertsEff < ExpertsFull ? "; " + ExpertsEff + " of " + ExpertsFull + " experts per word." : "."));
-    else if (ExpertsEff < ExpertsFull && !over2) notes.Insert(0, ExpertsEff + " of " + ExpertsFull + " experts per word: faster, some quality cost (Tune > Measure quality).");
-    if (cSpec.SelectedIndex > 0 && !over2) notes.Insert(0, "Speed-up (" + cSpec.SelectedItem.ToString().Split(' ')[0] + ") on: often 1.3-2x this number.");
+    else if (ExpertsEff < ExpertsFull && !gpuTooFull) notes.Insert(0, ExpertsEff + " of " + ExpertsFull + " experts per word: faster, some quality cost (Tune > Measure quality).");
+    if (cSpec.SelectedIndex > 0 && !gpuTooFull) notes.Insert(0, "Speed-up (" + cSpec.SelectedItem.ToString().Split(' ')[0] + ") on: often 1.3-2x this number.");
     // GB actually loaded into memory, capped at the model size. Drive-resident parts are excluded.
-    double hw = Math.Min(model.GiB, tiers.Where(x => !x.Disk).Sum(x => Math.Min(x.UsedGB, x.CapGB)));
+    double loadGB = Math.Min(model.GiB, tiers.Where(x => !x.Disk).Sum(x => Math.Min(x.UsedGB, x.CapGB)));
     // one-time model load estimate
-    estLoadSec = 15 + hw / Math.Max(0.05, (double)nDiskBw.Value) + loadExtraNet;
-    estLoadGB = hw;
-    notes.Add("First load: ~" + Math.Max(1, hw / Math.Max(0.05, (double)nDiskBw.Value) / 60).ToString("0") + " min (" + hw.ToString("0") + " GB)" + (netPart != "" ? netPart + "." : ". Later loads are faster."));
+    estLoadSec = 15 + loadGB / Math.Max(0.05, (double)nDiskBw.Value) + loadExtraNet;
+    estLoadGB = loadGB;
+    notes.Add("First load: ~" + Math.Max(1, loadGB / Math.Max(0.05, (double)nDiskBw.Value) / 60).ToString("0") + " min (" + loadGB.ToString("0") + " GB)" + (netPart != "" ? netPart + "." : ". Later loads are faster."));
     // Moves the network note to the second slot.
     if (hops > 0) { var nl = notes.First(x => x.StartsWith("Network:")); notes.Remove(nl); notes.Insert(Math.Min(1, notes.Count), nl); }
   }
