@@ -43,7 +43,7 @@ internal partial class MainForm : Form {
             lane.HasExperts = moe;
             lane.Dense = !moe;
             // Slot nG + 1 is the drive's entry in cCnt and eCnt.
-            int dIdx = lane.Dest, dense = nG + 1;
+            int dIdx = lane.Dest, driveSlot = nG + 1;
             // The count arrays hold one slot per used GPU plus RAM (nG) and the drive (nG + 1). If
             // their length does not match the current GPU list, the sliders are left unchanged.
             if (!lane.IsDrive && cCnt.Length == nG + 2) {
@@ -67,7 +67,7 @@ internal partial class MainForm : Form {
             }
             if (lane.IsDrive)
                 lane.Info = model == null ? "Pick a model first." :
-                    "Takes whatever is left:  " + (cCnt.Length == nG + 2 ? cCnt[dense] : 0) + " layer cores" + (moe ? ", experts of " + (eCnt.Length == nG + 2 ? eCnt[dense] : 0) + " layers" : "") + (lane.TableGB > 0 ? ", lookup tables" : "") + ".\r\nRead from the drive while it answers: keep it small for speed.";
+                    "Takes whatever is left:  " + (cCnt.Length == nG + 2 ? cCnt[driveSlot] : 0) + " layer cores" + (moe ? ", experts of " + (eCnt.Length == nG + 2 ? eCnt[driveSlot] : 0) + " layers" : "") + (lane.TableGB > 0 ? ", lookup tables" : "") + ".\r\nRead from the drive while it answers: keep it small for speed.";
             lane.Layout2();
         }
         loading = false;
@@ -157,7 +157,7 @@ internal partial class MainForm : Form {
         var c2 = Card(p, "Speed-up: MTP head or draft model (optional)", 636, 164, 610, 150, null);
         L(c2, "Type", 17, 54, 120); cSpec = C(c2, 140, 52, 450, "off", "draft-mtp  (the model's MTP head file)", "draft-simple  (a small draft model)", "draft-eagle3", "ngram-simple  (no extra file)", "ngram-mod");
         L(c2, "File", 17, 88, 120); tDraft = T(c2, 140, 86, 350, ""); var dBrowse = B(c2, "Browse", 498, 84, 92, false, 32);
-        dBrowse.Click += (s, e) => { var d = new OpenFileDialog { Filter = "GGUF|*.gguf" }; try { if (d.ShowDialog(this) == DialogResult.OK) tDraft.Text = d.FileName; } finally { if (d != null) ((IDisposable)d).Dispose(); } };
+        dBrowse.Click += (s, e) => { var d = new OpenFileDialog { Filter = "GGUF|*.gguf" }; try { if (d.ShowDialog(this) == DialogResult.OK) tDraft.Text = d.FileName; } finally { if (d != null) d.Dispose(); } };
         L(c2, "Draft GPU layers", 17, 120, 120); nDraftNgl = N(c2, 140, 118, 70, -1, 999, -1, 1);
         L(c2, "Guess at most", 230, 120, 100); nDraftMax = N(c2, 330, 118, 70, 0, 64, 0, 1);
         L(c2, "Where it runs: top of this page.", 412, 120, 190, "muted");
@@ -211,10 +211,9 @@ internal partial class MainForm : Form {
         BuildDriveKeep(ck);
         // These handlers ignore changes made while loading is set, so values filled in by code do
         // not start a refresh.
-        foreach (var cb in new[] { cKvWhere, cOutWhere, cDraftDev, cMmprojDev }) { ComboBox c = cb; c.SelectedIndexChanged += (s, e) => { if (!loading) RefreshAll(); }; }
-        Label ldk = L(ck, "Helpers do NOT need the model file: when the model loads, this rig sends each helper its part over the network (with 'Helpers keep a copy' on Expert they keep it for next time). Only sub-agent rigs need their own copy of a model - keep your models on a NAS / Samba share they all read.", 17, 186, 1176, "muted");
-        ldk.Height = 48;
-        (cDraftDev).Width = cMmprojDev.Width = 380;
+        foreach (var cb in new[] { cKvWhere, cOutWhere, cDraftDev, cMmprojDev }) { cb.SelectedIndexChanged += (s, e) => { if (!loading) RefreshAll(); }; }
+        L(ck, "Helpers do NOT need the model file: when the model loads, this rig sends each helper its part over the network (with 'Helpers keep a copy' on Expert they keep it for next time). Only sub-agent rigs need their own copy of a model - keep your models on a NAS / Samba share they all read.", 17, 186, 1176, "muted").Height = 48;
+        cDraftDev.Width = cMmprojDev.Width = 380;
         // Moves everything down again, the placement card included, to make room for the MoE card.
         // That card is added after this shift, so it keeps its own position.
         foreach (Control c in p.Controls) c.Top += 322;   // after the placement card
@@ -256,7 +255,7 @@ internal partial class MainForm : Form {
         var bSave = B(p, "Save setup", bx, by, 120, false, 40); bx += 130;
         bSave.Click += (s, e) => {
             var d = new SaveFileDialog { Filter = "Shrunk setup|*.shrunk", FileName = Path.GetFileNameWithoutExtension(tModel.Text) + ".shrunk" };
-            try { if (d.ShowDialog(this) == DialogResult.OK) { SaveCfg(d.FileName); Status("Setup saved.", null); } } finally { if (d != null) ((IDisposable)d).Dispose(); }
+            try { if (d.ShowDialog(this) == DialogResult.OK) { SaveCfg(d.FileName); Status("Setup saved.", null); } } finally { if (d != null) d.Dispose(); }
         };
         var bLoad = B(p, "Load setup", bx, by, 120, false, 40); bx += 130;
         bLoad.Click += (s, e) => {
@@ -265,7 +264,7 @@ internal partial class MainForm : Form {
             // model is open, and the counts are rebuilt from it before the refresh, because
             // RefreshAll reads cCnt and eCnt and needs their length to match the GPU list. The
             // server exe is looked for under both ways of joining the path.
-            try { if (d.ShowDialog(this) == DialogResult.OK) { LoadCfg(d.FileName); ApplyTheme(); if (File.Exists(tLlama.Text + "\\llama-server.exe") || File.Exists(Path.Combine(tLlama.Text, "llama-server.exe"))) FindGpus(false); if (File.Exists(tModel.Text)) { OpenModel(tModel.Text, false); if (savedPlan != null) ApplySavedPlan(savedPlan); CountsFromPlan(); RefreshAll(); } Status("Setup loaded.", null); } } finally { if (d != null) ((IDisposable)d).Dispose(); }
+            try { if (d.ShowDialog(this) == DialogResult.OK) { LoadCfg(d.FileName); ApplyTheme(); if (File.Exists(tLlama.Text + "\\llama-server.exe") || File.Exists(Path.Combine(tLlama.Text, "llama-server.exe"))) FindGpus(false); if (File.Exists(tModel.Text)) { OpenModel(tModel.Text, false); if (savedPlan != null) ApplySavedPlan(savedPlan); CountsFromPlan(); RefreshAll(); } Status("Setup loaded.", null); } } finally { if (d != null) d.Dispose(); }
         };
         var bCopy = B(p, "Copy command", bx, by, 140, false, 40); AdvIn(bCopy);
         // The command is rebuilt first, so the clipboard always gets the current settings.
@@ -273,7 +272,7 @@ internal partial class MainForm : Form {
         var bBat = B(p, "Save as .bat", bx, by, 130, false, 40); AdvIn(bBat);
         bBat.Click += (s, e) => {
             var d = new SaveFileDialog { Filter = "Batch file|*.bat", FileName = "Run_" + Path.GetFileNameWithoutExtension(tModel.Text) + ".bat" };
-            try { if (d.ShowDialog(this) == DialogResult.OK) { WriteBat(d.FileName); Status("Saved " + d.FileName, null); } } finally { if (d != null) ((IDisposable)d).Dispose(); }
+            try { if (d.ShowDialog(this) == DialogResult.OK) { WriteBat(d.FileName); Status("Saved " + d.FileName, null); } } finally { if (d != null) d.Dispose(); }
         }; bx += 140;
         Adv(c);
         // the live block: a load bar up top, then what is actually moving
