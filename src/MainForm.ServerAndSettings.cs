@@ -480,14 +480,14 @@ internal partial class MainForm : Form {
         int t;
         if (int.TryParse(parts[0], out t)) tablesAt = t;
         customOrder = parts[1] == "c";
-        int maxCuda = Used().Count - 1;
+        int maxDev = Used().Count - 1;
         for (int i = 0; i < Plan.Count; i++) {
             string[] x = parts[i + 2].Split(',');
             int c, f;
             if (x.Length == 2 && int.TryParse(x[0], out c) && int.TryParse(x[1], out f)) {
                 // A device index beyond the devices now in use becomes -1.
-                Plan[i].CoreAt = c > maxCuda ? -1 : c;
-                Plan[i].ExpAt = f > maxCuda ? -1 : f;
+                Plan[i].CoreAt = c > maxDev ? -1 : c;
+                Plan[i].ExpAt = f > maxDev ? -1 : f;
             }
         }
         // Cleared so the saved plan is applied only once.
