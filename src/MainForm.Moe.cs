@@ -315,8 +315,8 @@ internal partial class MainForm
                 if (qualityStop) throw new Exception("stopped");
                 // This copies the loop variable: the BeginInvoke call runs later on the UI thread,
                 // when c may already have moved on.
-                int kkk = c;
-                BeginInvoke(new Action(() => { lQuality.Text = "Measuring: " + counts[kkk] + " experts per word (" + (kkk + 1) + " of 2)..."; Progress("Measuring quality (" + counts[kkk] + " experts)", -1); }));
+                int run = c;
+                BeginInvoke(new Action(() => { lQuality.Text = "Measuring: " + counts[run] + " experts per word (" + (run + 1) + " of 2)..."; Progress("Measuring quality (" + counts[run] + " experts)", -1); }));
                 var args = new List<string>(baseArgs);
                 // Only the trimmed run overrides the expert count; the full run uses the model's
                 // own value.
@@ -410,7 +410,7 @@ internal partial class MainForm
         var u = Used(); var tt = Tiers();
         // The drive is read every word if the tier after RAM is used, RAM overflows, or any core
         // or expert block is placed at -2.
-        var host = tt[u.Count]; bool onLocal = tt[u.Count + 1].UsedGB > 0.01 || host.UsedGB > host.CapGB
+        var host = tt[u.Count]; bool readsDrive = tt[u.Count + 1].UsedGB > 0.01 || host.UsedGB > host.CapGB
             || Plan.Any(r => r.CoreAt == -2 || (r.Experts > 0 && r.ExpAt == -2));
 
         // host RAM: what is free vs what llama.cpp will ask for (context memory + working space)
@@ -423,7 +423,7 @@ internal partial class MainForm
         if (!string.IsNullOrEmpty(pageFileNote)) issues.Add(pageFileNote);
 
         // slow disk / network share under the experts that are read from the drive
-        if (onLocal)
+        if (readsDrive)
         {
             try
             {
