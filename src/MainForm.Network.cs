@@ -21,7 +21,7 @@ internal partial class MainForm : Form
         // tablesAt are saved here and restored in finally, even if an estimate throws.
         var savedUse = gpus.Select(g => g.Use).ToArray();
         var savedAt = Plan.Select(r => new int[] { r.CoreAt, r.ExpAt }).ToArray();
-        int savedDetail = tablesAt;
+        int savedTablesAt = tablesAt;
         try
         {
             double now = SimTps();
@@ -50,7 +50,7 @@ internal partial class MainForm : Form
         {
             for (int i = 0; i < gpus.Count; i++) gpus[i].Use = savedUse[i];
             for (int i = 0; i < Plan.Count && i < savedAt.Length; i++) { Plan[i].CoreAt = savedAt[i][0]; Plan[i].ExpAt = savedAt[i][1]; }
-            tablesAt = savedDetail;
+            tablesAt = savedTablesAt;
         }
     }
     private void MarkLinks()
