@@ -370,8 +370,8 @@ partial class MainForm
             lock (logFileLock)
             {
                 string f = Path.Combine(CfgDir, "activity.log");
-                FileInfo tooBig = new FileInfo(f);
-                if (tooBig.Exists && tooBig.Length > 2000000) { File.Delete(f); }
+                FileInfo logFile = new FileInfo(f);
+                if (logFile.Exists && logFile.Length > 2000000) { File.Delete(f); }
                 File.AppendAllText(f, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "  " + s + "\r\n");
             }
         }
