@@ -37,8 +37,7 @@ partial class MainForm
         bStep.Click += delegate
         {
             // Runs the first step not yet done, if it has an action, then redraws the list.
-            List<PStep> all = PoolSteps();
-            PStep doIt = all.FirstOrDefault(x => !x.Done);
+            PStep doIt = PoolSteps().FirstOrDefault(x => !x.Done);
             if (doIt != null && doIt.Do != null) { doIt.Do(); }
             UpdatePoolSteps();
         };
