@@ -37,8 +37,7 @@ partial class MainForm
         bStep.Click += delegate
         {
             // Runs the first step not yet done, if it has an action, then redraws the list.
-            List<PStep> all = PoolSteps();
-            PStep doIt = all.FirstOrDefault(x => !x.Done);
+            PStep doIt = PoolSteps().FirstOrDefault(x => !x.Done);
             if (doIt != null && doIt.Do != null) { doIt.Do(); }
             UpdatePoolSteps();
         };
@@ -370,8 +369,8 @@ partial class MainForm
             lock (logFileLock)
             {
                 string f = Path.Combine(CfgDir, "activity.log");
-                FileInfo tooBig = new FileInfo(f);
-                if (tooBig.Exists && tooBig.Length > 2000000) { File.Delete(f); }
+                FileInfo logFile = new FileInfo(f);
+                if (logFile.Exists && logFile.Length > 2000000) { File.Delete(f); }
                 File.AppendAllText(f, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "  " + s + "\r\n");
             }
         }
