@@ -49,10 +49,10 @@ class Lane : Panel
     /// </summary>
     public void Layout2()
     {
-        int w = Width, y = Head;
+        int y = Head;
         SCore.Visible = LCore.Visible = !IsDrive;
         SExp.Visible = LExp.Visible = ExpRow;
-        int sw = Math.Max(80, w - SliderX - LabelW - 24);
+        int sw = Math.Max(80, Width - SliderX - LabelW - 24);
         if (!IsDrive)
         {
             SCore.SetBounds(SliderX, y + 3, sw, 28); LCore.SetBounds(SliderX + sw + 14, y + 6, LabelW, 22); y += Row;
