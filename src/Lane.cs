@@ -47,7 +47,7 @@ class Lane : Panel
     /// <summary>
     /// Places the children for the current width and flags, sets Height and repaints.
     /// </summary>
-    public void Layout2()
+    public void LayoutChildren()
     {
         int y = Head;
         SCore.Visible = LCore.Visible = !IsDrive;

@@ -124,7 +124,7 @@ partial class MainForm : Form
             // Lanes are placed by hand, so the current scroll offset has to be subtracted to keep
             // them aligned while scrolled.
             l.Left = 0; l.Top = y - board.VerticalScroll.Value; l.Width = Math.Max(600, w);
-            l.Layout2();
+            l.LayoutChildren();
             y += l.Height + 8;
         }
     }

@@ -68,7 +68,7 @@ internal partial class MainForm : Form {
             if (lane.IsDrive)
                 lane.Info = model == null ? "Pick a model first." :
                     "Takes whatever is left:  " + (cCnt.Length == nG + 2 ? cCnt[driveSlot] : 0) + " layer cores" + (moe ? ", experts of " + (eCnt.Length == nG + 2 ? eCnt[driveSlot] : 0) + " layers" : "") + (lane.TableGB > 0 ? ", lookup tables" : "") + ".\r\nRead from the drive while it answers: keep it small for speed.";
-            lane.Layout2();
+            lane.LayoutChildren();
         }
         loading = false;
         // the lookup tables chip is where the user put it
@@ -84,9 +84,9 @@ internal partial class MainForm : Form {
                 if (barHost != null) { barHost.Controls.Remove(chip); barHost.Chip = null; barHost.Invalidate(); }
                 want.Controls.Add(chip);
             }
-            // Layout2 runs again after Chip is set so the lane places the chip, and BringToFront
+            // LayoutChildren runs again after Chip is set so the lane places the chip, and BringToFront
             // keeps it above the lane's other controls.
-            want.Chip = chip; chip.Visible = true; want.Layout2(); chip.BringToFront();
+            want.Chip = chip; chip.Visible = true; want.LayoutChildren(); chip.BringToFront();
         } else chip.Visible = false;
 
         if (model == null || Plan.Count == 0) {
