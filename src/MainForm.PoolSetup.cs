@@ -22,7 +22,7 @@ internal partial class MainForm
             .Select(f => Path.Combine(tLlama.Text, f)).FirstOrDefault(File.Exists);
         // Private ranges plus link-local; profile=any makes the rules apply on Public networks as
         // well.
-        const string lan = " remoteip=10.0.0.0/8,172.16.0.0/12,192.168.0.0/16,169.254.0.0/16 profile=any";
+        const string lan = " remoteip=" + Lan + " profile=any";
         // Deleting by name first keeps repeated runs from stacking rules, since netsh accepts
         // several rules with the same name.
         List<string> lines = new List<string>
