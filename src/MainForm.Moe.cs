@@ -332,7 +332,7 @@ internal partial class MainForm
                 p.OutputDataReceived += (s, e) => { if (e.Data != null) lock (all) all.AppendLine(e.Data); };
                 p.ErrorDataReceived += (s, e) => { if (e.Data != null) lock (all) all.AppendLine(e.Data); };
                 // qualityProc is set before Start so that the Stop button can kill this run.
-                qualityProc = p; p.Start(); p.BeginOutputReadLine(); p.BeginErrorReadLine(); p.WaitForExit(); p.WaitForExit();
+                qualityProc = p; p.Start(); p.BeginOutputReadLine(); p.BeginErrorReadLine(); p.WaitForExit();
                 // The output handlers may still be appending, so the text is read under the same
                 // lock.
                 string o; lock (all) o = all.ToString();
